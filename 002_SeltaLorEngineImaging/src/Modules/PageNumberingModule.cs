@@ -146,7 +146,7 @@ namespace SeltaLor.Engine.Imaging.Modules
 
         private double EffectivePt(int pageWidth, int dpi)
         {
-            if (_options.SizeMode == OverlaySizeMode.Fixe)
+            if (_options.SizeMode == OverlaySizeMode.Fixed)
             {
                 return Math.Max(1.0, _options.FontSizePt);
             }

@@ -6,15 +6,6 @@ using SeltaLor.Licensing.Crypto;
 namespace SeltaLor.Licensing.Model
 {
     /// <summary>
-    /// Edition commerciale d'une licence.
-    /// </summary>
-    public enum Edition
-    {
-        Solo,
-        Cabinet
-    }
-
-    /// <summary>
     /// Conversion entre une édition et son jeton texte.
     /// </summary>
     public static class EditionParse

@@ -77,7 +77,7 @@ namespace SeltaLor.Licensing.Offline
             // all-absent yields AllMissing.
             if (validSlots.Count == 0)
             {
-                return new AnchorReconciliation(null, anyPresent ? AnchorIntegrity.Tampering : AnchorIntegrity.AllMissing);
+                return new AnchorReconciliation(null, anyPresent ? AnchorIntegrity.Diverged : AnchorIntegrity.AllMissing);
             }
 
             // Ancrage retenu : max-fold pessimiste (cf. AnchorState.MergeMax).
@@ -110,7 +110,7 @@ namespace SeltaLor.Licensing.Offline
 
             // The retained anchor is returned even under Tampering, so later checks still use the
             // most advanced state.
-            return new AnchorReconciliation(retained, tamperSuspected ? AnchorIntegrity.Tampering : AnchorIntegrity.Ok);
+            return new AnchorReconciliation(retained, tamperSuspected ? AnchorIntegrity.Diverged : AnchorIntegrity.Consistent);
         }
     }
 }

@@ -155,7 +155,7 @@ namespace SeltaLor.Licensing.Offline
             {
                 Payload = p,
                 Anchor = anchor,
-                Integrity = anchor == null ? AnchorIntegrity.AllMissing : AnchorIntegrity.Ok,
+                Integrity = anchor == null ? AnchorIntegrity.AllMissing : AnchorIntegrity.Consistent,
                 UtcNow = utcNow,
                 Settings = OfflineSettings.Default,
             };
