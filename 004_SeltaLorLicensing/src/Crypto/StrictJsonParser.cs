@@ -170,9 +170,10 @@ namespace SeltaLor.Licensing.Crypto
             // "-0" would parse to 0 and give a second spelling of zero, so it is refused.
             if (negative && digits == "-0") throw new StrictJsonException("'-0' interdit");
 
-            // More than 19 digits overflows long and throws OverflowException, not
-            // StrictJsonException.
-            return long.Parse(digits, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
+            // A value beyond long is refused like any other non-canonical number.
+            if (!long.TryParse(digits, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out long value))
+                throw new StrictJsonException("entier hors limites");
+            return value;
         }
 
         private static bool IsDigit(char c)
