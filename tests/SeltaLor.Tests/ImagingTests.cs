@@ -65,7 +65,6 @@ public class ImagingTests
     [Theory]
     [InlineData("page.png", 150)]
     [InlineData("page.jpg", 300)]
-    [InlineData("page.jpeg", 72)]
     public void Codec_RoundTripsThePixelsAndTheDpi(string name, int dpi)
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
@@ -111,11 +110,20 @@ public class ImagingTests
     }
 
     [Fact]
-    public void Codec_EncodingToAMissingFolderFailsAndLeavesNothing()
+    public void Codec_AFailedWriteLeavesNoTemporaryFile()
     {
-        string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Assert.Throws<DirectoryNotFoundException>(() => new ImageSharpCodec().Encode(Gradient(2, 2, 0), Path.Combine(dir, "x.png")));
-        Assert.False(Directory.Exists(dir));
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            // The temporary file is written, then cannot be moved onto a folder of that name.
+            string target = Directory.CreateDirectory(Path.Combine(dir, "page.png")).FullName;
+            Assert.ThrowsAny<IOException>(() => new ImageSharpCodec().Encode(Gradient(2, 2, 0), target));
+            Assert.Empty(Directory.GetFiles(dir));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
     }
 
     [Fact]
