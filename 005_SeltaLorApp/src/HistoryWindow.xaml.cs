@@ -38,7 +38,7 @@ public partial class HistoryWindow : Window
         LicenseState.TrialExpired => "Lic.Banner.TrialExpired",
         LicenseState.Blocked => "Lic.Banner.Blocked",
         LicenseState.Revoked => "Lic.Banner.Revoked",
-        LicenseState.Tampered => "Lic.Banner.Tamper",
+        LicenseState.TamperSuspected => "Lic.Banner.Tamper",
         _ => "Lic.Banner.NotActivated",
     };
 

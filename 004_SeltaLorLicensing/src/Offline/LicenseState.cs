@@ -3,7 +3,7 @@ namespace SeltaLor.Licensing.Offline
     /// <summary>
     /// Etat offline : <see cref="NotActivated"/>=0,
     /// <see cref="Active"/>=1, <see cref="Blocked"/>=2, <see cref="Revoked"/>=3,
-    /// <see cref="TrialExpired"/>=4, <see cref="TamperSuspected"/>=5.
+    /// <see cref="TrialExpired"/>=4, <see cref="TamperSuspected"/>=5, <see cref="Uninitialized"/>=6.
     /// </summary>
     public enum LicenseState
     {
@@ -15,7 +15,11 @@ namespace SeltaLor.Licensing.Offline
         Blocked = 2,
         Revoked = 3,
         TrialExpired = 4,
-        TamperSuspected = 5
+        TamperSuspected = 5,
+        /// <summary>
+        /// Not evaluated yet: the app's licence service has not loaded its stored licence.
+        /// </summary>
+        Uninitialized = 6
     }
 
     /// <summary>Cles i18n offline.</summary>

@@ -365,7 +365,7 @@ public sealed class LicenseViewModel : ObservableObject
         LicenseState.Blocked => "Lic.State.Blocked",
         LicenseState.Revoked => "Lic.State.Revoked",
         LicenseState.TrialExpired => "Lic.State.TrialExpired",
-        LicenseState.Tamper => "Lic.State.Tamper",
+        LicenseState.TamperSuspected => "Lic.State.Tamper",
         _ => "Lic.State.NotActivated",
     };
 
@@ -376,7 +376,7 @@ public sealed class LicenseViewModel : ObservableObject
         LicenseState.Blocked => Localize("Lic.Detail.Blocked"),
         LicenseState.Revoked => Localize("Lic.Detail.Revoked"),
         LicenseState.TrialExpired => Localize("Lic.Detail.TrialExpired"),
-        LicenseState.Tamper => Localize("Lic.Detail.Tamper"),
+        LicenseState.TamperSuspected => Localize("Lic.Detail.Tamper"),
         _ => Localize("Lic.Detail.NotActivated"),
     };
 

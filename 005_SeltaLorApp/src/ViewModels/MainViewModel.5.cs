@@ -419,7 +419,7 @@ namespace SeltaLor.App.ViewModels
             if (result != null && !result.Success)
             {
                 // Défaillance : état opérationnel intact, tampons et sorties inchangés.
-                bool hard = result.Transport == TransportClass.ClassB || result.Transport == TransportClass.ClassC;
+                bool hard = result.Transport == TransportClass.TlsFailed || result.Transport == TransportClass.HttpError;
                 SetStatus(LocalizationManager.L(result.MessageKey), Res(hard ? "StatusDanger" : "StatusWarning"));
             }
             else if (result != null)
@@ -434,13 +434,13 @@ namespace SeltaLor.App.ViewModels
         {
             try
             {
-                // An uninitialized licence skips the check entirely; only classes B and C produce
+                // An uninitialized licence skips the check entirely; only TlsFailed and HttpError produce
                 // a status.
                 if (App.License == null || App.License.State == SeltaLor.Licensing.Offline.LicenseState.Uninitialized) return;
                 var cls = await App.License.DiagnoseAsync().ConfigureAwait(true);
-                if (cls == SeltaLor.App.Licensing.TransportClass.ClassB)
+                if (cls == SeltaLor.App.Licensing.TransportClass.TlsFailed)
                     SetStatus(LocalizationManager.L("Lic.Conn.TlsFailed"), Res("StatusDanger"));
-                else if (cls == SeltaLor.App.Licensing.TransportClass.ClassC)
+                else if (cls == SeltaLor.App.Licensing.TransportClass.HttpError)
                     SetStatus(LocalizationManager.L("Lic.Conn.ServerError"), Res("StatusWarning"));
             }
             catch { /* jamais fatal au lancement */ }
@@ -465,10 +465,10 @@ namespace SeltaLor.App.ViewModels
                 }
                 if (App.License == null || App.License.State == SeltaLor.Licensing.Offline.LicenseState.Uninitialized) return;
                 var ex = await App.License.CheckUpdateAsync("1.0.3").ConfigureAwait(true);
-                // Anything short of class A transport, success, HTTP 200 and a data payload leaves
+                // Anything short of an Ok transport, success, HTTP 200 and a data payload leaves
                 // the banner and cache as they were, and no check time is recorded, so the next
                 // launch tries again.
-                if (ex == null || ex.Transport != TransportClass.ClassA || !ex.Success || ex.HttpStatus != 200 || ex.Data == null) return;
+                if (ex == null || ex.Transport != TransportClass.Ok || !ex.Success || ex.HttpStatus != 200 || ex.Data == null) return;
                 bool updateAvailable = ex.Bool("updateAvailable");
                 bool accessible = ex.Bool("accessible");
                 bool forfaitRequired = ex.Bool("forfaitRequired");
@@ -512,7 +512,7 @@ namespace SeltaLor.App.ViewModels
             try
             {
                 var ex = await App.License.CheckUpdateAsync("1.0.3").ConfigureAwait(true);
-                if (ex == null || ex.Transport != TransportClass.ClassA || !ex.Success || ex.HttpStatus != 200 || ex.Data == null)
+                if (ex == null || ex.Transport != TransportClass.Ok || !ex.Success || ex.HttpStatus != 200 || ex.Data == null)
                 {
                     SetStatus(LocalizationManager.L("Update.CheckFailed"), Res("StatusDanger"));
                     ShowUpdateCheckDialog(UpdateCheckWindow.Outcome.Failed, null);

@@ -296,9 +296,9 @@ public sealed partial class MainViewModel : ObservableObject
         AssignPageRangeCommand = new RelayCommand(OpenAssignPageRange, () => HasDoc && !IsBusy && !IsBatchMode);
 
         OpenLicenseCommand = new RelayCommand(OpenLicense, () => !IsBusy);
-        // Revalidation makes no sense without any licence (NoCheck). The banner then offers
+        // Revalidation makes no sense without any licence (NotActivated). The banner then offers
         // activation instead.
-        RevalidateLicenseCommand = new AsyncRelayCommand(RevalidateLicenseAsync, () => !IsBusy && App.License.State != LicenseState.NoCheck);
+        RevalidateLicenseCommand = new AsyncRelayCommand(RevalidateLicenseAsync, () => !IsBusy && App.License.State != LicenseState.NotActivated);
         OpenInstallationPageCommand = new RelayCommand(OpenInstallationPage);
         OpenContactCommand = new RelayCommand(OpenContact);
         DismissUpdateBannerCommand = new RelayCommand(() => ShowUpdateBanner = false);
@@ -372,7 +372,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Even when activated, the banner stays visible if the licence gate reports the alert
             // message or a trial. This must stay consistent with LicenseBannerText and
             // BannerActionIsRevalidate, which test the same three conditions.
-            return gate.State != LicenseState.Activated || gate.MessageKey == "Lic.Banner.Alert" || gate.IsTrial;
+            return gate.State != LicenseState.Active || gate.MessageKey == "Lic.Banner.Alert" || gate.IsTrial;
         }
     }
 
@@ -381,23 +381,23 @@ public sealed partial class MainViewModel : ObservableObject
         get
         {
             var gate = App.LicenseGate;
-            // The order of the arms matters. The guarded Activated arm must come before the plain
-            // Activated arm, otherwise an active trial would show the alert text. Any state not
+            // The order of the arms matters. The guarded Active arm must come before the plain
+            // Active arm, otherwise an active trial would show the alert text. Any state not
             // listed here falls through to the "not activated" text.
             return gate.State switch
             {
-                LicenseState.Activated when gate.IsTrial && gate.MessageKey != "Lic.Banner.Alert" => LocalizationManager.F("Lic.Banner.TrialActive", gate.TrialDaysLeft),
-                LicenseState.Activated => LocalizationManager.L("Lic.Banner.Alert"),
+                LicenseState.Active when gate.IsTrial && gate.MessageKey != "Lic.Banner.Alert" => LocalizationManager.F("Lic.Banner.TrialActive", gate.TrialDaysLeft),
+                LicenseState.Active => LocalizationManager.L("Lic.Banner.Alert"),
                 LicenseState.TrialExpired => LocalizationManager.L("Lic.Banner.TrialExpired"),
                 LicenseState.Blocked => LocalizationManager.L("Lic.Banner.Blocked"),
                 LicenseState.Revoked => LocalizationManager.L("Lic.Banner.Revoked"),
-                LicenseState.TamperDetected => LocalizationManager.L("Lic.Banner.Tamper"),
+                LicenseState.TamperSuspected => LocalizationManager.L("Lic.Banner.Tamper"),
                 _ => LocalizationManager.L("Lic.Banner.NotActivated"),
             };
         }
     }
 
-    /// <summary>CTA principal : « Activate » quand il n’y a PAS de licence du tout (NoCheck = premier
+    /// <summary>CTA principal : « Activate » quand il n’y a PAS de licence du tout (NotActivated = premier
     /// lancement sans clé) ; « Re-check now » dès qu’une licence existe mais est bloquante/expirée.</summary>
     public bool BannerActionIsRevalidate
     {
@@ -406,17 +406,17 @@ public sealed partial class MainViewModel : ObservableObject
             var s = App.LicenseGate.State;
             // A trial without an alert counts as "in trial", not as a licence to re-check. This
             // uses the same test as the first arm of LicenseBannerText.
-            var trialActive = s == LicenseState.Activated && App.LicenseGate.IsTrial && App.LicenseGate.MessageKey != "Lic.Banner.Alert";
-            // Neither NoCheck nor TrialExpired shows "Re-check now" as the main action. Every
+            var trialActive = s == LicenseState.Active && App.LicenseGate.IsTrial && App.LicenseGate.MessageKey != "Lic.Banner.Alert";
+            // Neither NotActivated nor TrialExpired shows "Re-check now" as the main action. Every
             // other state, including an activated licence with an alert, does.
-            return s != LicenseState.NoCheck && s != LicenseState.TrialExpired && !trialActive;
+            return s != LicenseState.NotActivated && s != LicenseState.TrialExpired && !trialActive;
         }
     }
 
     /// <summary>« Re-check now » en action secondaire quand l’action principale n’est pas la
     /// revalidation et qu’une licence existe.</summary>
     public bool BannerShowRevalidateSecondary
-        => !BannerActionIsRevalidate && App.LicenseGate.State != LicenseState.NoCheck;
+        => !BannerActionIsRevalidate && App.LicenseGate.State != LicenseState.NotActivated;
 
     /// <summary>Bannière d’information non bloquante des mises à jour ; le texte vient de
     /// <see cref="UpdateBannerText"/>.</summary>
