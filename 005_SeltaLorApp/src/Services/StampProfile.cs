@@ -43,7 +43,7 @@ namespace SeltaLor.App.Services
             s.MaxWidthMm = MaxWidthMm;
             // Clamped to between 1 and 12 cm. For example, 0.5 becomes 1 and 20 becomes 12. The
             // clamp applies only in fixed mode.
-            if (SizeMode == StampSizingMode.FixedCentimeters) s.FixedWidthCm = System.Math.Min(12d, System.Math.Max(1d, FixedWidthCm));
+            if (SizeMode == StampSizingMode.FixedCm) s.FixedWidthCm = System.Math.Min(12d, System.Math.Max(1d, FixedWidthCm));
             return s;
         }
 
@@ -103,12 +103,12 @@ namespace SeltaLor.App.Services
                 Name = "Profil par défaut",
                 StampRefId = "",
                 StampRefIds = new List<string> { "" },
-                SizeMode = StampSizingMode.AutomaticBuiltInRange,
+                SizeMode = StampSizingMode.AdaptiveBounded,
                 NoSafeZone = NoSafeZoneBehavior.ProposeLeastDense,
-                Scope = new StampScope { Zone = ScopeZone.WholeDocument },
+                Scope = new StampScope { Zone = ScopeZone.FullPage },
                 PreferredAnchor = PreferredAnchor.BottomCenter,
                 Opacity = 1d,
-                Mode = StampMode.CustomSeal,
+                Mode = StampMode.Normal,
                 DefaultFormat = DeliverableFormat.SameAsInput
             };
         }
@@ -125,14 +125,14 @@ namespace SeltaLor.App.Services
             p.DefaultFormat = prefs.DefaultFormat;
             if (prefs.SizeMode == StampSizeMode.Centimeters)
             {
-                p.SizeMode = StampSizingMode.FixedCentimeters;
+                p.SizeMode = StampSizingMode.FixedCm;
                 // Copied without a range check. ToStampSizing clamps it later.
                 p.FixedWidthCm = prefs.CustomWidthCm;
             }
             else
             {
                 // Preset sizes map onto the engine's automatic range semantics.
-                p.SizeMode = StampSizingMode.AutomaticBuiltInRange;
+                p.SizeMode = StampSizingMode.AdaptiveBounded;
             }
             return p;
         }

@@ -47,7 +47,7 @@ namespace SeltaLor.App.ViewModels
             _error = error;
             Route = route;
             _onThumbnailNeeded = onThumbnailNeeded;
-            _done = !isFailed && (status == PlacementStatus.Placed || status == PlacementStatus.Reduced || status == PlacementStatus.OverprintRequired);
+            _done = !isFailed && (status == PlacementStatus.PlacedFullSize || status == PlacementStatus.PlacedReducedSize || status == PlacementStatus.PlacedOverprint);
         }
 
         /// <summary>Full path of the stamped file this row produced, or <c>null</c> while the page is still pending.</summary>
@@ -81,7 +81,7 @@ namespace SeltaLor.App.ViewModels
         public bool IsAssembled => _assembledInto != null;
 
         /// <summary>True when the page still requires manual placement or review.</summary>
-        public bool NeedsAction => !IsFailed && (Status == PlacementStatus.NoSafeZoneFound || Status == PlacementStatus.ManualRequired);
+        public bool NeedsAction => !IsFailed && (Status == PlacementStatus.ManualPlacementRequired || Status == PlacementStatus.PlacedLeastDense);
 
         /// <summary>Shown in the list only while a review row still needs a look.</summary>
         public bool ShowAction => NeedsAction && !Done;
@@ -133,10 +133,10 @@ namespace SeltaLor.App.ViewModels
                 if (IsFailed) return LocalizationManager.L("Row.Failed");
                 switch (Status)
                 {
-                    case PlacementStatus.Placed: return LocalizationManager.L("Row.Placed");
-                    case PlacementStatus.Reduced: return LocalizationManager.L("Row.Reduced");
-                    case PlacementStatus.OverprintRequired: return LocalizationManager.L("Row.Overprint");
-                    case PlacementStatus.ManualRequired: return Done ? LocalizationManager.L("Row.Validated") : LocalizationManager.L("Row.ToValidate");
+                    case PlacementStatus.PlacedFullSize: return LocalizationManager.L("Row.Placed");
+                    case PlacementStatus.PlacedReducedSize: return LocalizationManager.L("Row.Reduced");
+                    case PlacementStatus.PlacedOverprint: return LocalizationManager.L("Row.Overprint");
+                    case PlacementStatus.PlacedLeastDense: return Done ? LocalizationManager.L("Row.Validated") : LocalizationManager.L("Row.ToValidate");
                     default: return Done ? LocalizationManager.L("Row.Validated") : LocalizationManager.L("Row.ToPlace");
                 }
             }
@@ -154,9 +154,9 @@ namespace SeltaLor.App.ViewModels
                     return (_collisionRenamed ? LocalizationManager.F("Row.Renamed", _outputName) : LocalizationManager.F("Row.Written", _outputName));
                 switch (Status)
                 {
-                    case PlacementStatus.Reduced: return LocalizationManager.F("Row.ReducedTo", (AppliedScale * 100.0).ToString("0"));
-                    case PlacementStatus.ManualRequired: return LocalizationManager.L("Row.Overlap");
-                    case PlacementStatus.NoSafeZoneFound: return LocalizationManager.L("Row.ManualReason");
+                    case PlacementStatus.PlacedReducedSize: return LocalizationManager.F("Row.ReducedTo", (AppliedScale * 100.0).ToString("0"));
+                    case PlacementStatus.PlacedLeastDense: return LocalizationManager.L("Row.Overlap");
+                    case PlacementStatus.ManualPlacementRequired: return LocalizationManager.L("Row.ManualReason");
                     default: return "";
                 }
             }
@@ -169,10 +169,10 @@ namespace SeltaLor.App.ViewModels
                 if (IsFailed) return Res("StatusDangerInk");
                 switch (Status)
                 {
-                    case PlacementStatus.Placed:
-                    case PlacementStatus.Reduced:
+                    case PlacementStatus.PlacedFullSize:
+                    case PlacementStatus.PlacedReducedSize:
                         return Res("StatusSuccessInk");
-                    case PlacementStatus.ManualRequired:
+                    case PlacementStatus.PlacedLeastDense:
                         return Done ? Res("StatusSuccessInk") : Res("StatusWarningInk");
                     default:
                         return Done ? Res("StatusSuccessInk") : Res("StatusDangerInk");

@@ -66,7 +66,7 @@ namespace SeltaLor.App.ViewModels
             get
             {
                 if (Profile == null) return "";
-                var size = Profile.SizeMode == StampSizingMode.Fixed
+                var size = Profile.SizeMode == StampSizingMode.FixedCm
                     ? LocalizationManager.F("Sum.SizeFixed", Profile.FixedWidthCm.ToString("0.#"))
                     : LocalizationManager.F("Sum.SizeAdaptive", Profile.MinWidthMm.ToString("0"), Profile.MaxWidthMm.ToString("0"));
                 var mode = Profile.Mode == StampMode.Overprint ? LocalizationManager.L("Sum.Overprint") : LocalizationManager.L("Sum.Normal");
@@ -83,10 +83,10 @@ namespace SeltaLor.App.ViewModels
                 case ScopeZone.FullPage: return LocalizationManager.L("Opt.Scope.FullPage");
                 case ScopeZone.TopHalf: return LocalizationManager.L("Opt.Scope.TopHalf");
                 case ScopeZone.BottomHalf: return LocalizationManager.L("Opt.Scope.BottomHalf");
-                case ScopeZone.HalfTopLeft: return LocalizationManager.L("Opt.Scope.QTL");
-                case ScopeZone.HalfTopRight: return LocalizationManager.L("Opt.Scope.QTR");
-                case ScopeZone.HalfBottomLeft: return LocalizationManager.L("Opt.Scope.QBL");
-                case ScopeZone.HalfBottomRight: return LocalizationManager.L("Opt.Scope.QBR");
+                case ScopeZone.QuarterTopLeft: return LocalizationManager.L("Opt.Scope.QTL");
+                case ScopeZone.QuarterTopRight: return LocalizationManager.L("Opt.Scope.QTR");
+                case ScopeZone.QuarterBottomLeft: return LocalizationManager.L("Opt.Scope.QBL");
+                case ScopeZone.QuarterBottomRight: return LocalizationManager.L("Opt.Scope.QBR");
                 case ScopeZone.Band: return LocalizationManager.L("Opt.Scope.Band");
                 default: return LocalizationManager.L("Opt.Scope.Custom");
             }

@@ -17,7 +17,7 @@ namespace SeltaLor.App.ViewModels
         public FormatChooserViewModel(DeliverableFormat preselect, bool batchMode)
         {
             Options = FormatOption.For(batchMode);
-            _selected = Options.FirstOrDefault(o => o.Format == preselect) ?? Options.FirstOrDefault(o => o.Format == DeliverableFormat.PdfDocument) ?? Options[0];
+            _selected = Options.FirstOrDefault(o => o.Format == preselect) ?? Options.FirstOrDefault(o => o.Format == DeliverableFormat.PdfPerDocument) ?? Options[0];
         }
 
         /// <summary>The chosen format, or the first option's when nothing is selected.</summary>
@@ -48,17 +48,17 @@ namespace SeltaLor.App.ViewModels
         {
             var list = new List<FormatOption>
             {
-                new FormatOption(DeliverableFormat.OriginalRenamed, LocalizationManager.L("Fmt.Orig.Title"), LocalizationManager.L("Fmt.Orig.Desc"), IconImage),
-                new FormatOption(DeliverableFormat.Image, LocalizationManager.L("Fmt.Image.Title"), LocalizationManager.L("Fmt.Image.Desc"), IconImage)
+                new FormatOption(DeliverableFormat.SameAsInput, LocalizationManager.L("Fmt.Orig.Title"), LocalizationManager.L("Fmt.Orig.Desc"), IconImage),
+                new FormatOption(DeliverableFormat.ImagePng, LocalizationManager.L("Fmt.Image.Title"), LocalizationManager.L("Fmt.Image.Desc"), IconImage)
             };
             if (batchMode)
             {
-                list.Add(new FormatOption(DeliverableFormat.PdfDocument, LocalizationManager.L("Fmt.PdfDoc.Title"), LocalizationManager.L("Fmt.PdfDoc.Desc"), IconDoc));
-                list.Add(new FormatOption(DeliverableFormat.PdfFolder, LocalizationManager.L("Fmt.PdfFolder.Title"), LocalizationManager.L("Fmt.PdfFolder.Desc"), IconFolder));
+                list.Add(new FormatOption(DeliverableFormat.PdfPerDocument, LocalizationManager.L("Fmt.PdfDoc.Title"), LocalizationManager.L("Fmt.PdfDoc.Desc"), IconDoc));
+                list.Add(new FormatOption(DeliverableFormat.PdfPerFolder, LocalizationManager.L("Fmt.PdfFolder.Title"), LocalizationManager.L("Fmt.PdfFolder.Desc"), IconFolder));
                 list.Add(new FormatOption(DeliverableFormat.PdfSingleFile, LocalizationManager.L("Fmt.PdfSingle.Title"), LocalizationManager.L("Fmt.PdfSingle.Desc"), IconStack));
             }
             else
-                list.Add(new FormatOption(DeliverableFormat.PdfDocument, LocalizationManager.L("Fmt.PdfDoc1.Title"), LocalizationManager.L("Fmt.PdfDoc1.Desc"), IconDoc));
+                list.Add(new FormatOption(DeliverableFormat.PdfPerDocument, LocalizationManager.L("Fmt.PdfDoc1.Title"), LocalizationManager.L("Fmt.PdfDoc1.Desc"), IconDoc));
             return list;
         }
     }

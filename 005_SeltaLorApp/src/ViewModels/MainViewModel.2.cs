@@ -97,7 +97,7 @@ namespace SeltaLor.App.ViewModels
         }
 
         // Scope only applies in pages mode.
-        public bool NumberingScopeApplicable => _numberingUnit == NumberingUnit.Pages;
+        public bool NumberingScopeApplicable => _numberingUnit == NumberingUnit.Page;
 
         public OverlayPosition NumberingPosition
         {

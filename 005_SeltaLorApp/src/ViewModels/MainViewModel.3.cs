@@ -209,7 +209,7 @@ namespace SeltaLor.App.ViewModels
         public bool LoadOfficeForShot(string officePath, int pageIndex = 0)
         {
             OfficeConversionResult conversion = _office.ConvertToPdf(officePath);
-            if (conversion.Status != OfficeConversionStatus.Success) return false;
+            if (conversion.Status != OfficeConvertStatus.Success) return false;
             _originalPath = officePath;
             LoadForShot(conversion.PdfPath, pageIndex);
             return true;
@@ -363,7 +363,7 @@ namespace SeltaLor.App.ViewModels
             HasPage = true;
             // Overprint pages are not editable. This is set after ApplyStatus and overrides the
             // true assigned above.
-            _currentEditable = p.Status != PlacementStatus.Overprint;
+            _currentEditable = p.Status != PlacementStatus.PlacedOverprint;
             string key = _sourcePath + "#" + p.PageIndex.ToString();
             // The view is reset (zoom or scroll) only when a different page or document is
             // published. Reprocessing the same page keeps the user's view.
@@ -415,7 +415,7 @@ namespace SeltaLor.App.ViewModels
         {
             StampJob job = NewJob();
             var rect = new IntRect(_currentRect.X, _currentRect.Y, _currentRect.Width, _currentRect.Height);
-            bool overprint = p.Status == PlacementStatus.Overprint;
+            bool overprint = p.Status == PlacementStatus.PlacedOverprint;
             // On overprint pages the stamp is baked into the rendered page and no overlay bitmap
             // is sent. On other pages the movable stamp is drawn separately over the page, which
             // carries only the additional stamps.
@@ -497,16 +497,16 @@ namespace SeltaLor.App.ViewModels
         {
             switch (p.Status)
             {
-                case PlacementStatus.Placed:
+                case PlacementStatus.PlacedFullSize:
                     SetStatus(LocalizationManager.L("St.PlacedFull"), Res("StatusSuccess"));
                     return;
-                case PlacementStatus.PlacedReduced:
+                case PlacementStatus.PlacedReducedSize:
                     SetStatus(LocalizationManager.F("St.PlacedReduced", (p.Placement.AppliedScale * 100d).ToString("0")), Res("StatusSuccess"));
                     return;
-                case PlacementStatus.LeastDense:
+                case PlacementStatus.PlacedLeastDense:
                     SetStatus(LocalizationManager.L("St.LeastDense"), Res("StatusWarning"));
                     return;
-                case PlacementStatus.Overprint:
+                case PlacementStatus.PlacedOverprint:
                     SetStatus(LocalizationManager.L("St.Overprint"), Res("StatusSuccess"));
                     return;
                 default:
@@ -519,11 +519,11 @@ namespace SeltaLor.App.ViewModels
         {
             switch (status)
             {
-                case PlacementStatus.Placed:
-                case PlacementStatus.PlacedReduced:
-                case PlacementStatus.Overprint:
+                case PlacementStatus.PlacedFullSize:
+                case PlacementStatus.PlacedReducedSize:
+                case PlacementStatus.PlacedOverprint:
                     return Res("StatusSuccess");
-                case PlacementStatus.LeastDense:
+                case PlacementStatus.PlacedLeastDense:
                     return Res("StatusWarning");
                 default:
                     return Res("StatusDanger");

@@ -94,9 +94,9 @@ public sealed partial class MainViewModel : ObservableObject
             }
             // Disk I/O (page loading, PDF compose/write) runs off the UI thread.
             FinalizeResult result = App.Headless
-                ? DeliverableFinalizer.Finalize(plan, _pdfComposer, saveAsCopy: true)
+                ? DeliverableFinalizer.Finalize(plan, _pdfComposer, deleteIntermediates: false)
                 : await System.Threading.Tasks.Task.Run(() =>
-                    DeliverableFinalizer.Finalize(plan, _pdfComposer, saveAsCopy: true));
+                    DeliverableFinalizer.Finalize(plan, _pdfComposer, deleteIntermediates: false));
 
             // The flag is set once the finalizer returns, whether it succeeded or not, so a failed
             // assembly is not retried on a later call. It is set only after the await, so
@@ -274,7 +274,7 @@ public sealed partial class MainViewModel : ObservableObject
             Modules = BuildModules()
         };
         // Outside manual mode, additional layers render as a stack on top of the primary.
-        if (pv != null && pv.AdditionalVisuals.Count > 0 && profile.Mode != StampMode.Manual)
+        if (pv != null && pv.AdditionalVisuals.Count > 0 && profile.Mode != StampMode.Replace)
         {
             var layers = new System.Collections.Generic.List<StampLayer>(1 + pv.AdditionalVisuals.Count)
             {
@@ -509,7 +509,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         _pageSettings[pageIndex].ProfileName = norm;
         MarkDirty();
-        ProcessSingleAsync(_sourcePath, _index, forEdit: _batchEditing);   // refresh the current page
+        ProcessSingleAsync(_sourcePath, _index, fromBatch: _batchEditing);   // refresh the current page
     }
 
     private void OpenAssignPageRange()
@@ -544,7 +544,7 @@ public sealed partial class MainViewModel : ObservableObject
         // had this profile.
         if (!changed) return;
         MarkDirty();
-        ProcessSingleAsync(_sourcePath, _index, forEdit: _batchEditing);
+        ProcessSingleAsync(_sourcePath, _index, fromBatch: _batchEditing);
     }
 
     /// <summary>Drops per-page profile names that no longer exist (user deleted a profile).</summary>

@@ -129,18 +129,16 @@ namespace SeltaLor.App.ViewModels
             StampedPage page, StampJob job, SeltaLor.Engine.Imaging.PageRaster primaryVisual)
         {
             SeltaLor.Engine.Imaging.PageRaster primaryComposited;
-            if (page.Status == PlacementStatus.UseOverprint)
+            if (page.Status == PlacementStatus.PlacedOverprint)
             {
                 // An overprint placement uses the overprint opacity and an angle derived from the
                 // page size, ignoring the stamp's own opacity and rotation.
                 double angle = OverprintPlacer.ResolveAngle(original.Width, original.Height, job.Overprint);
-                // rect is passed by ref, so the compositor may adjust it; the adjusted value is
-                // not used after this call.
-                primaryComposited = _compositor.Composite(original, primaryVisual, ref rect, job.Overprint.Opacity, angle);
+                primaryComposited = _compositor.Composite(original, primaryVisual, in rect, job.Overprint.Opacity, angle);
             }
             else
             {
-                primaryComposited = _compositor.Composite(original, primaryVisual, ref rect, job.Stamp.Opacity, job.Stamp.RotationDegrees);
+                primaryComposited = _compositor.Composite(original, primaryVisual, in rect, job.Stamp.Opacity, job.Stamp.RotationDegrees);
             }
             return CompositeAdditionalStamps(primaryComposited, page, job);
         }
@@ -167,17 +165,17 @@ namespace SeltaLor.App.ViewModels
                 var rect = sp.Placements[i].Rectangle;
                 if (rect == null) continue;
                 var area = rect.Value;
-                if (sp.Placements[i].Status == PlacementStatus.UseOverprint)
+                if (sp.Placements[i].Status == PlacementStatus.PlacedOverprint)
                 {
                     // Each pass composites onto the previous result, so later layers are drawn
                     // over earlier ones.
-                    current = _compositor.Composite(current, vis, ref area, job.Overprint.Opacity, sp.Placements[i].OverprintAngleDegrees);
+                    current = _compositor.Composite(current, vis, in area, job.Overprint.Opacity, sp.Placements[i].OverprintAngleDegrees);
                 }
                 else
                 {
                     double opacity = layers[i].Definition.Opacity;
                     double rotation = layers[i].Definition.RotationDegrees;
-                    current = _compositor.Composite(current, vis, ref area, opacity, rotation);
+                    current = _compositor.Composite(current, vis, in area, opacity, rotation);
                 }
             }
             return current;
@@ -212,7 +210,7 @@ namespace SeltaLor.App.ViewModels
             // A forced change reprocesses the open single document with the new profile; batch
             // editing and a busy state are left alone.
             if (force && !IsBusy && _sourcePath != null && _pages != null && !_batchEditing)
-            { MarkDirty(); _ = ProcessSingleAsync(_sourcePath, _index, force: false); }
+            { MarkDirty(); _ = ProcessSingleAsync(_sourcePath, _index, fromBatch: false); }
             return true;
         }
         // Aperçu réel d'un profil sur l'image en mémoire (ou une page de démonstration si
@@ -382,7 +380,7 @@ namespace SeltaLor.App.ViewModels
             // The open document is reprocessed with the new active profile, except while busy or
             // in batch editing.
             if (!IsBusy && _sourcePath != null && _pages != null && !_batchEditing)
-            { MarkDirty(); _ = ProcessSingleAsync(_sourcePath, _index, force: false); }
+            { MarkDirty(); _ = ProcessSingleAsync(_sourcePath, _index, fromBatch: false); }
         }
         private void OpenHistory()
         {

@@ -130,11 +130,12 @@ public sealed partial class MainViewModel : ObservableObject
 
     private static string FormatLabel(DeliverableFormat format) => format switch
     {
-        DeliverableFormat.PngImages => "Images PNG",
-        DeliverableFormat.JpegImages => "Images JPG",
+        DeliverableFormat.ImagePng => "Images PNG",
+        DeliverableFormat.ImageJpeg => "Images JPG",
         DeliverableFormat.PdfPerDocument => "PDF par document",
         DeliverableFormat.PdfPerFolder => "PDF par dossier",
         DeliverableFormat.PdfSingleFile => "PDF unique",
+        DeliverableFormat.SameAsInput => "Format d'origine",
         _ => format.ToString()
     };
 
@@ -196,10 +197,10 @@ public sealed partial class MainViewModel : ObservableObject
         int pages = _pages is not null ? _pages.Count : 1;
         var mctx = new ModuleContext(p.PageIndex, pages, page.Width, page.Height, page.Dpi, stampRect);
         var cur = page;
-        // Modules are chained: each one receives the raster the previous one returned, and the
-        // context is passed by ref so a module can update it for the next. Order therefore
-        // matters; BuildModules puts numbering before timestamp.
-        foreach (var m in job.Modules) cur = m.Apply(cur, ref mctx);
+        // Modules are chained: each one receives the raster the previous one returned, and all
+        // read the same context. Order therefore matters; BuildModules puts numbering before
+        // timestamp.
+        foreach (var m in job.Modules) cur = m.Apply(cur, in mctx);
         return cur;
     }
 

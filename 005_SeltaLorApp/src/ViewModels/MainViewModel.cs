@@ -216,7 +216,7 @@ public sealed partial class MainViewModel : ObservableObject
         PreferencesService.LoadCapabilities());
 
     // Choix export (panneau latéral) : format livrable + options d’affichage des modules.
-    private DeliverableFormat _batchFormat = DeliverableFormat.Pdf;
+    private DeliverableFormat _batchFormat = DeliverableFormat.PdfPerDocument;
     private IReadOnlyList<PositionOption> _positionOptions = PositionOption.All();
     private IReadOnlyList<NumberingUnitOption> _numberingUnitOptions = NumberingUnitOption.All();
     private IReadOnlyList<NumberingScopeOption> _numberingScopeOptions = NumberingScopeOption.All();
@@ -473,7 +473,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             MarkDirty();
             // During the post-batch editing pass, the page is reprocessed as edited.
-            ProcessSingleAsync(_sourcePath, _index, isEdited: _batchEditing);
+            ProcessSingleAsync(_sourcePath, _index, fromBatch: _batchEditing);
         }
     }
 
@@ -485,13 +485,13 @@ public sealed partial class MainViewModel : ObservableObject
         // An Overlap page is redrawn in full here. Other pages only receive the
         // StampAppearanceChanged event.
         if (IsCurrentOverprint)
-            RaiseCurrentDisplay(rotationOnly: false);
+            RaiseCurrentDisplay(resetView: false);
         StampAppearanceChanged?.Invoke();
     }
 
     /// <summary>Page affichée marquée recouverte (statut Overlap).</summary>
     private bool IsCurrentOverprint => HasPage && _pages != null && _index >= 0 && _index < _pages.Count
-        && _pages[_index].Status == Engine.Model.PlacementStatus.Overlap;
+        && _pages[_index].Status == Engine.Model.PlacementStatus.PlacedOverprint;
     /// <summary>Rotation du tampon en degrés ; hors chargement de page, écrit l’override de la page
     /// en cours.</summary>
     public double StampRotation

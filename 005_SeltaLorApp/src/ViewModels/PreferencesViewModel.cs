@@ -144,7 +144,7 @@ namespace SeltaLor.App.ViewModels
             }
             RefreshSlotRoles();
             Stamps.CollectionChanged += (_, __) => OnStampsChanged();
-            _sizeModeIndex = p.SizeMode == StampSizingMode.FixedSize ? 1 : 0;
+            _sizeModeIndex = p.SizeMode == StampSizingMode.FixedCm ? 1 : 0;
             _minWidthMm = p.MinWidthMm;
             _maxWidthMm = p.MaxWidthMm;
             _fixedWidthCm = p.FixedWidthCm;
@@ -336,7 +336,7 @@ namespace SeltaLor.App.ViewModels
             {
                 Name = string.IsNullOrWhiteSpace(_name) ? "Profil" : _name.Trim(),
                 StampRefIds = Stamps.Select(s => s.RefId ?? "").Take(5).ToList(),
-                SizeMode = _sizeModeIndex == 1 ? StampSizingMode.FixedSize : StampSizingMode.Adaptive,
+                SizeMode = _sizeModeIndex == 1 ? StampSizingMode.FixedCm : StampSizingMode.AdaptiveBounded,
                 FixedWidthCm = Clamp(1.0, 12.0, _fixedWidthCm),
                 MinWidthMm = Clamp(1.0, 200.0, _minWidthMm),
                 MaxWidthMm = Clamp(1.0, 200.0, _maxWidthMm),
@@ -353,7 +353,7 @@ namespace SeltaLor.App.ViewModels
                     ScaleToPage = Clamp01(_overprintScalePercent / 100.0),
                     Opacity = Clamp01(_overprintOpacityPercent / 100.0),
                 },
-                DefaultFormat = (Engine.Processing.DeliverableFormat)Math.Max(0, Math.Min(4, _formatIndex)),
+                DefaultFormat = (Engine.Processing.DeliverableFormat)Math.Max(0, Math.Min((int)Engine.Processing.DeliverableFormat.SameAsInput, _formatIndex)),
             }.EnsureRefIds();
         }
     }
@@ -486,8 +486,8 @@ namespace SeltaLor.App.ViewModels
         private static StampItemViewModel MakeLegal(string mention, bool granted)
         {
             var raster = granted
-                ? Engine.Imaging.TextStampGenerator.Create(mention, 64f, 192, 28, 36, solid: true)     // rouge franc, opaque
-                : Engine.Imaging.TextStampGenerator.Create(mention, 64f, 130, 130, 138, solid: true);  // gris franc atténué
+                ? Engine.Imaging.TextStampGenerator.Create(mention, 64f, 192, 28, 36, drawBorder: true)     // rouge franc, opaque
+                : Engine.Imaging.TextStampGenerator.Create(mention, 64f, 130, 130, 138, drawBorder: true);  // gris franc atténué
             return new StampItemViewModel
             {
                 RefId = StampLibraryService.LegalRef(mention), Name = mention, Category = GroupLegal,
@@ -535,7 +535,7 @@ namespace SeltaLor.App.Services
         public string Input { get; set; }
         public string Output { get; set; }
         public string Profile { get; set; }
-        public Engine.Processing.DeliverableFormat FormatValue { get; set; } = Engine.Processing.DeliverableFormat.PdfDoc;
+        public Engine.Processing.DeliverableFormat FormatValue { get; set; } = Engine.Processing.DeliverableFormat.PdfPerDocument;
         /// <summary>Libellé du format pour l'affichage.</summary>
         public string Format { get; set; }
         public int Files { get; set; }

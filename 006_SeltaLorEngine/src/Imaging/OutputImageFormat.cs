@@ -6,7 +6,10 @@ namespace SeltaLor.Engine.Imaging
     {
         Png = 0,
 
-        Jpeg = 1
+        Jpeg = 1,
+
+        /// <summary>The source's own format (JPEG for a JPEG source, PNG otherwise); output naming resolves it per source.</summary>
+        Original = 2
     }
 
     public static class OutputImageFormatExtensions

@@ -10,6 +10,7 @@ namespace SeltaLor.Engine.Model
         TopRight,
         TopLeft,
         Center,
-        Indifferent
+        Indifferent,
+        BottomCenter
     }
 }

@@ -6,6 +6,8 @@ namespace SeltaLor.Engine.Model
     public enum StampMode
     {
         Normal,
-        Overprint
+        Overprint,
+        /// <summary>Normal placement with the primary stamp only: additional stamp layers are not stacked.</summary>
+        Replace
     }
 }

@@ -66,6 +66,7 @@ public sealed class PlacementScorer
             PreferredAnchor.TopLeft => (left, top),
             PreferredAnchor.Center => (centerX, centerY),
             PreferredAnchor.Indifferent => (centerX, centerY),
+            PreferredAnchor.BottomCenter => (centerX, bottom),
             _ => (right, bottom)
         };
     }
@@ -78,6 +79,7 @@ public sealed class PlacementScorer
         PreferredAnchor.TopLeft => (c.X, c.Y),
         PreferredAnchor.Center => (c.CenterX, c.CenterY),
         PreferredAnchor.Indifferent => (c.CenterX, c.CenterY),
+        PreferredAnchor.BottomCenter => (c.CenterX, c.Bottom),
         _ => (c.Right, c.Bottom)
     };
 }

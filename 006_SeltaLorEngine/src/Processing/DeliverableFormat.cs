@@ -9,6 +9,8 @@ namespace SeltaLor.Engine.Processing
         ImageJpeg,
         PdfPerDocument,
         PdfPerFolder,
-        PdfSingleFile
+        PdfSingleFile,
+        /// <summary>Images in the input's own format, renamed like the other outputs.</summary>
+        SameAsInput
     }
 }

@@ -13,9 +13,11 @@ namespace SeltaLor.Engine.Processing
 
         /// <summary>
         /// Format des pages de travail intermédiaires produites par le pipeline : JPEG pour
-        /// ImageJpeg, PNG sinon.
+        /// ImageJpeg, celui de la source pour SameAsInput, PNG sinon.
         /// </summary>
         public static OutputImageFormat WorkingImageFormat(this DeliverableFormat format) =>
-            format == DeliverableFormat.ImageJpeg ? OutputImageFormat.Jpeg : OutputImageFormat.Png;
+            format == DeliverableFormat.ImageJpeg ? OutputImageFormat.Jpeg
+            : format == DeliverableFormat.SameAsInput ? OutputImageFormat.Original
+            : OutputImageFormat.Png;
     }
 }

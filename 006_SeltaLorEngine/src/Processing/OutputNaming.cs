@@ -49,7 +49,9 @@ namespace SeltaLor.Engine.Processing
             if (pageCount <= 0) throw new ArgumentOutOfRangeException(nameof(pageCount));
 
             string name = Path.GetFileNameWithoutExtension(sourcePath) ?? "document";
-            string ext = format.FileExtension();
+            string ext = (format == OutputImageFormat.Original
+                ? OutputImageFormatExtensions.FromExtension(Path.GetExtension(sourcePath))
+                : format).FileExtension();
             int page1 = pageIndexZeroBased + 1;
             // The check runs on the raw template, so "{page2}" or "{pages}" also suppress the
             // implicit suffix. For example, template "{name}" with 12 pages, index 2 and PNG
