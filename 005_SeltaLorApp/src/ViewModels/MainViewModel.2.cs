@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using SeltaLor.App.Branding;
 using SeltaLor.App.Capabilities;
 using SeltaLor.App.Mvvm;
 using SeltaLor.App.Services;
