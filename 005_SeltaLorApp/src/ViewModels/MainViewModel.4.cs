@@ -658,7 +658,11 @@ public sealed partial class MainViewModel : ObservableObject
 
         System.Threading.Tasks.Task.Run(async () =>
         {
-            BitmapSource? raster = RenderBatchThumbnail(source, pageIndex, route);
+            // At most two batch thumbnails render at once (_batchThumbGate).
+            await _batchThumbGate.WaitAsync();
+            BitmapSource? raster;
+            try { raster = RenderBatchThumbnail(source, pageIndex, route); }
+            finally { _batchThumbGate.Release(); }
             if (raster == null || token != _thumbToken) return;
             // An outdated token skips the cache write, so a render from a superseded batch is not
             // cached.
