@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using SeltaLor.App.Branding;
 using SeltaLor.App.Capabilities;
 using SeltaLor.App.Mvvm;
 using SeltaLor.App.Services;
@@ -97,7 +96,7 @@ namespace SeltaLor.App.ViewModels
         }
 
         // Scope only applies in pages mode.
-        public bool NumberingScopeApplicable => _numberingUnit == NumberingUnit.Pages;
+        public bool NumberingScopeApplicable => _numberingUnit == NumberingUnit.Page;
 
         public OverlayPosition NumberingPosition
         {
