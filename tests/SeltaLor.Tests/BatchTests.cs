@@ -1,5 +1,8 @@
 using SeltaLor.App.Services;
+using SeltaLor.Engine.Geometry;
 using SeltaLor.Engine.Imaging;
+using SeltaLor.Engine.Imaging.Modules;
+using SeltaLor.Engine.Modules;
 using SeltaLor.Engine.Pipeline;
 using SeltaLor.Engine.Processing;
 using UglyToad.PdfPig;
@@ -55,6 +58,32 @@ public class BatchTests : TempFolderTest
 
         Assert.Equal(0, report.FileCount);
         Assert.Empty(Directory.Exists(Out) ? Directory.GetFiles(Out, "*", SearchOption.AllDirectories) : []);
+    }
+
+    [Fact]
+    public void Modules_NumberPiecesAcrossTheBatchAndTimestamp_AroundTheReservedStamp()
+    {
+        foreach (string name in new[] { "a.png", "b.png", "c.png" }) Write(In, name, BlankPng(400, 300));
+        var numbering = new PageNumberingModule(new NumberingOptions
+            { Unit = NumberingUnit.Piece, Position = OverlayPosition.BottomRight, SizeMode = OverlaySizeMode.Fixed });
+        var timestamp = new TimestampModule(new TimestampOptions(new DateTimeOffset(2026, 3, 1, 0, 0, 0, TimeSpan.Zero))
+            { Position = OverlayPosition.BottomLeft, SizeMode = OverlaySizeMode.Fixed });
+        var job = Job();
+        job.Modules = [numbering, timestamp];
+
+        BatchReport report = _batch.Process(In, job, new BatchOptions { OutputDirectory = Out });
+
+        // The second document carries "Pièce 2 / 3" and the date, drawn after the stamp, which
+        // keeps clear of the numbering it would otherwise sit on (bottom right).
+        PageResult page = report.Documents[1].Pages[0];
+        var codec = new ImageSharpCodec();
+        PageRaster blank = codec.Decode(Path.Combine(In, "b.png"));
+        var ctx = new ModuleContext(0, 1, 400, 300, blank.Dpi, page.Placement.Rectangle, 1, 3, 1, 0);
+        IntRect stamp = page.Placement.Rectangle!.Value, text = numbering.ReserveFootprint(in ctx)!.Value;
+        Assert.True(stamp.Right <= text.X || stamp.Bottom <= text.Y, $"{stamp} {text}");
+        PageRaster expected = new ImageSharpCompositor().Composite(blank, Red, in stamp, 1, 0);
+        expected = timestamp.Apply(numbering.Apply(expected, in ctx), in ctx);
+        Assert.Equal(expected.ToBgra32(), codec.Decode(page.OutputPath).ToBgra32());
     }
 
     [Fact]
