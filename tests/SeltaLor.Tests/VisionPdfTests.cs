@@ -17,18 +17,21 @@ public class VisionPdfTests
     // ---- generated inputs ----------------------------------------------------------------
 
     /// <summary>A grey, slightly uneven, noisy page with lines of dark "words" in a block
-    /// (textX..textX+170, 30..150) and, optionally, a dark scanner band along the left edge.</summary>
-    private static PageRaster ScanLikePage(bool withText, int borderWidth = 0, int textX = 40)
+    /// (40..210, 30..150), turned by skewDegrees about the page centre, and, optionally, a dark
+    /// scanner band along the left edge.</summary>
+    private static PageRaster ScanLikePage(bool withText, int borderWidth = 0, double skewDegrees = 0)
     {
         const int w = 320, h = 440;
         var rnd = new Random(7);
         var px = new byte[w * h * 4];
+        double cos = Math.Cos(skewDegrees * Math.PI / 180), sin = Math.Sin(skewDegrees * Math.PI / 180);
         for (var y = 0; y < h; y++)
         for (var x = 0; x < w; x++)
         {
             var v = 238 + x * 10 / w + rnd.Next(-3, 4);
             if (x < borderWidth) v = 10;
-            if (withText && y >= 30 && y < 150 && (y - 30) % 12 < 4 && x >= textX && x < textX + 170 && (x - textX) % 29 < 24) v = 35;
+            int tx = (int)Math.Floor(cos * (x - 160) + sin * (y - 220) + 160), ty = (int)Math.Floor(-sin * (x - 160) + cos * (y - 220) + 220);
+            if (withText && ty >= 30 && ty < 150 && (ty - 30) % 12 < 4 && tx >= 40 && tx < 210 && (tx - 40) % 29 < 24) v = 35;
             var i = (y * w + x) * 4;
             px[i] = px[i + 1] = px[i + 2] = (byte)v;
             px[i + 3] = 255;
@@ -147,6 +150,26 @@ public class VisionPdfTests
             if (mask[x, y]) inBand++;
         Assert.Equal(bandSeen, inBand > 0);
         Assert.True(mask[12, 8]);   // the text stays
+    }
+
+    [Theory]
+    [InlineData(4.0, 10.0, 0)]
+    [InlineData(-4.0, 10.0, 0)]
+    [InlineData(4.0, 3.0, 11)]   // past the allowed correction: left as it is
+    public void OpenCvBackend_StraightensASkewedScanWithinTheAllowedAngle(double skew, double maxAngle, int drop)
+    {
+        var mask = new OpenCvVisionBackend().Extract(ScanLikePage(withText: true, skewDegrees: skew).ToGrayPage(),
+            new VisionOptions { MaxDeskewAngleDegrees = maxAngle });
+
+        int TopInk(int x0)
+        {
+            for (var y = 0; y < mask.Height; y++)
+            for (var x = x0; x < x0 + 16; x++)
+                if (mask[x, y]) return y;
+            return -1;
+        }
+        // The first text line across the block: level once straightened, 154·tan 4° ≈ 11 px apart if not.
+        Assert.InRange(Math.Abs(TopInk(194) - TopInk(40)), drop - 1, drop + 1);
     }
 
     [Fact]
