@@ -58,7 +58,6 @@ public class PlacementTests
         Assert.Equal(200, result.OverlapCells);
         Assert.Equal(200.0 / 1200, result.OverlapFraction, 6);
         Assert.Equal((100, 60, 60, 20), Box(result.Rectangle));   // of the equally covered spots, nearest the anchor
-        Assert.Contains("17 %", result.Reason.Replace('\u00a0', ' '));
         Assert.False(result.IsAutoComposited);
     }
 

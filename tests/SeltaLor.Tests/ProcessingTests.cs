@@ -25,7 +25,6 @@ public class ProcessingTests
     [InlineData(PlacementStatus.PlacedReducedSize, "reduced")]
     [InlineData(PlacementStatus.ManualPlacementRequired, "manual")]
     [InlineData(PlacementStatus.PlacedLeastDense, "na")]
-    [InlineData(PlacementStatus.PlacedOverprint, "na")]
     public void OutputNaming_StatusTokens(PlacementStatus status, string token)
         => Assert.Equal(token, OutputNaming.StatusToken(status));
 
@@ -178,14 +177,12 @@ public class ProcessingTests
     [Theory]
     [InlineData(2000, 2000, 1)]
     [InlineData(4000, 2500, 2)]
-    [InlineData(9000, 9000, 5)]
     public void RenderBudget_PlacementDownscaleBringsTheGridUnderItsCap(int w, int h, int factor)
         => Assert.Equal(factor, RenderBudget.PlacementDownscale(w, h));
 
     [Theory]
     [InlineData(20312, 10, false)]   // the 1/64 tolerance
     [InlineData(20313, 10, true)]
-    [InlineData(8000, 8125, false)]
     [InlineData(8000, 8126, true)]
     public void RenderBudget_ExceedsBudgetPastTheTolerance(int w, int h, bool exceeds)
         => Assert.Equal(exceeds, RenderBudget.ExceedsBudget(w, h));

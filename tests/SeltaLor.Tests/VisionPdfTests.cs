@@ -54,25 +54,25 @@ public class VisionPdfTests
     }
 
     /// <summary>Page 1: a text line (Helvetica 20 pt, baseline at 150 pt on a 300×200 pt page).
-    /// Page 2: only a grey picture over (100,50)-(200,150) pt, as a scanner would produce.</summary>
+    /// Page 2: only a coloured picture over (100,50)-(200,150) pt, as a scanner would produce.</summary>
     private static byte[] TextAndScannedPdf(string text = "StampHere")
     {
         var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
         builder.AddPage(300, 200).AddText(text, 20, new PdfPoint(50, 150), font);
-        builder.AddPage(300, 200).AddPng(GreyPng(30, 20, 90), new PdfRectangle(100, 50, 200, 150));
+        builder.AddPage(300, 200).AddPng(PlainPng(30, 20, 200, 90, 30), new PdfRectangle(100, 50, 200, 150));
         return builder.Build();
     }
 
-    /// <summary>A plain 8-bit greyscale PNG of one shade.</summary>
-    private static byte[] GreyPng(int w, int h, byte shade)
+    /// <summary>A plain 8-bit RGB PNG of one colour.</summary>
+    private static byte[] PlainPng(int w, int h, byte r, byte g, byte b)
     {
         var raw = new MemoryStream();
         using (var z = new System.IO.Compression.ZLibStream(raw, System.IO.Compression.CompressionLevel.Optimal, true))
             for (var y = 0; y < h; y++)
             {
                 z.WriteByte(0);
-                for (var x = 0; x < w; x++) z.WriteByte(shade);
+                for (var x = 0; x < w; x++) z.Write(new[] { r, g, b });
             }
         var png = new MemoryStream();
         png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
@@ -80,16 +80,16 @@ public class VisionPdfTests
         {
             var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
             uint crc = 0xFFFFFFFF;
-            foreach (var b in body)
+            foreach (var c in body)
             {
-                crc ^= b;
+                crc ^= c;
                 for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
             }
             png.Write(BigEndian((uint)data.Length));
             png.Write(body);
             png.Write(BigEndian(~crc));
         }
-        Chunk("IHDR", BigEndian((uint)w).Concat(BigEndian((uint)h)).Concat(new byte[] { 8, 0, 0, 0, 0 }).ToArray());
+        Chunk("IHDR", BigEndian((uint)w).Concat(BigEndian((uint)h)).Concat(new byte[] { 8, 2, 0, 0, 0 }).ToArray());
         Chunk("IDAT", raw.ToArray());
         Chunk("IEND", Array.Empty<byte>());
         return png.ToArray();
@@ -246,7 +246,7 @@ public class VisionPdfTests
             for (var x = 100; x < 300; x++)
                 if (big.GetPixel(x, y).r < 128) darkInText++;
             Assert.True(darkInText > 200);
-            Assert.Equal((90, 90, 90, 255), small.GetPixel(150, 100));   // inside the picture
+            Assert.Equal((200, 90, 30, 255), small.GetPixel(150, 100));   // inside the picture, in RGBA order
         }
         finally { File.Delete(path); }
     }
