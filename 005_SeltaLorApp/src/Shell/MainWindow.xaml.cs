@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     private void Window_Drop(object sender, DragEventArgs e)
     {
         if (e.Data.GetData(DataFormats.FileDrop) is string[] files)
-            foreach (string f in files) _vm.OpenDroppedFile(f);
+            foreach (string f in files) _vm.OpenExternalFile(f);
     }
 
     /// <summary>Unsaved work asks first: save (the close waits for it), discard, or stay.</summary>

@@ -57,7 +57,10 @@ public sealed partial class MainViewModel : ObservableObject
         // the last row, or a forced call, goes on to assemble.
         if (!force && HasPendingBatchRows()) return;   // forced runs finalize once, at the stop
 
-        if (!_batchFormat.IsPdf())
+        // Under SameAsInput, the PDF sources are assembled one PDF per document; image sources stay images.
+        bool pdfSourcesOnly = _batchFormat == DeliverableFormat.SameAsInput;
+        if (!_batchFormat.IsPdf()
+            && !(pdfSourcesOnly && BatchRows.Any(b => InputRouting.FromPath(b.SourcePath) == InputKind.Pdf)))
         {
             // Image sequence: every per-page image is already an output; nothing to assemble.
             _batchFinalized = true;
@@ -79,6 +82,7 @@ public sealed partial class MainViewModel : ObservableObject
                 // Only rows that finished without failure, and whose output file is on disk, feed
                 // the PDF. A file removed after export is skipped, not reported as a failure.
                 if (b.IsFailed || !b.Done) continue;
+                if (pdfSourcesOnly && InputRouting.FromPath(b.SourcePath) != InputKind.Pdf) continue;
                 if (string.IsNullOrEmpty(b.OutputFullPath) || !System.IO.File.Exists(b.OutputFullPath)) continue;
                 entries.Add(new DeliverablePageEntry(b.SourcePath, b.PageIndex, b.OutputFullPath));
             }
@@ -86,7 +90,7 @@ public sealed partial class MainViewModel : ObservableObject
             // BatchFinalized is not raised on this path.
             if (entries.Count == 0) { _batchFinalized = true; return; }   // nothing even partially written
 
-            DeliverablePlan plan = DeliverablePlanner.Plan(entries, _batchFormat, _batchOptions?.OutputDirectory);
+            DeliverablePlan plan = DeliverablePlanner.Plan(entries, pdfSourcesOnly ? DeliverableFormat.PdfPerDocument : _batchFormat, _batchOptions?.OutputDirectory);
             if (!App.Headless)
             {
                 BusyText = LocalizationManager.L("St.Assembling");

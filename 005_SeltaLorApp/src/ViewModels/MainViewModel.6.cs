@@ -169,7 +169,7 @@ public sealed partial class MainViewModel : ObservableObject
             // A fixed date is pinned to midnight at UTC offset zero, so the stamped day is the
             // calendar date the user picked and does not shift with the machine's time zone.
             var ts = _timestampUseFixedDate
-                ? new DateTimeOffset(_timestampFixedDate.Date, TimeSpan.Zero)      // user's local civil date
+                ? new DateTimeOffset(DateTime.SpecifyKind(_timestampFixedDate.Date, DateTimeKind.Unspecified), TimeSpan.Zero)      // user's local civil date
                 : _jobTimestamp;                                                      // captured when the job launched
             modules.Add(new TimestampModule(new TimestampOptions(ts)
             {

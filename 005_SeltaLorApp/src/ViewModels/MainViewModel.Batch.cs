@@ -286,6 +286,8 @@ public sealed partial class MainViewModel : ObservableObject
         BatchProgressText = "";
         BatchProgressValue = 0;
         IsBatchMode = false;
+        if (_activeProfile != null)
+            _outputImageFormat = DeliverableFormatExtensions.WorkingImageFormat(_activeProfile.DefaultFormat);
         HasPage = false;
         PageCleared?.Invoke();
         PageLabel = "";

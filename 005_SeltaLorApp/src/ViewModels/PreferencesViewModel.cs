@@ -128,6 +128,8 @@ namespace SeltaLor.App.ViewModels
     {
         private string _name;
         private bool _isDefault;
+        private readonly NumberingConfig _numbering;
+        private readonly TimestampConfig _timestamp;
 
         /// <summary>Portée du profil : jusqu'à 5 cachets par document, dont le premier
         /// fait office de cachet de référence.</summary>
@@ -137,6 +139,8 @@ namespace SeltaLor.App.ViewModels
         {
             p = p ?? StampProfile.Factory();
             _name = p.Name;
+            _numbering = p.Numbering;
+            _timestamp = p.Timestamp;
 
             foreach (var id in p.EffectiveStampRefIds().Take(5))
             {
@@ -354,6 +358,8 @@ namespace SeltaLor.App.ViewModels
                     Opacity = Clamp01(_overprintOpacityPercent / 100.0),
                 },
                 DefaultFormat = (Engine.Processing.DeliverableFormat)Math.Max(0, Math.Min((int)Engine.Processing.DeliverableFormat.SameAsInput, _formatIndex)),
+                Numbering = _numbering,
+                Timestamp = _timestamp,
             }.EnsureRefIds();
         }
     }
