@@ -112,7 +112,7 @@ public class OverlayModuleTests
         IReservesContent module = timestamp
             ? new TimestampModule(new TimestampOptions(DateTimeOffset.UnixEpoch) { SizeMode = mode, FontSizePt = sizePt })
             : new PageNumberingModule(new NumberingOptions { SizeMode = mode, FontSizePt = sizePt });
-        string text = timestamp ? "01/01/1970" : "Pièce 1 / 1";
+        string text = timestamp ? "01/01/1970" : "Page 1 / 1";
         OverlayPosition position = timestamp ? OverlayPosition.BottomRight : OverlayPosition.BottomCenter;
 
         IntRect expected = new TextOverlayRenderer().MeasureRect(text, position, expectedPt, 72, 24, width, 300);
@@ -125,6 +125,12 @@ public class OverlayModuleTests
         var context = new ModuleContext(0, 2, W, H, Dpi, null);
         Assert.Equal(new PageNumberingModule(new NumberingOptions()).ReserveFootprint(in context),
                      new PageNumberingModule(null!).ReserveFootprint(in context));
+        // Default options count pages and label them as pages.
+        var defaults = new NumberingOptions();
+        PageRaster blank = PageRaster.CreateFilled(W, H, 255, 255, 255, Dpi);
+        Assert.Equal(new TextOverlayRenderer().Draw(blank, "Page 1 / 2", OverlayPosition.BottomCenter, 10, Dpi,
+                                                    defaults.R, defaults.G, defaults.B, defaults.A, defaults.MarginPx).Pixels,
+                     new PageNumberingModule(defaults).Apply(blank, in context).Pixels);
         Assert.Throws<ArgumentNullException>(() => new TimestampModule(null!));
 
         var badFormat = new TimestampModule(new TimestampOptions(DateTimeOffset.UnixEpoch) { Format = "%" });

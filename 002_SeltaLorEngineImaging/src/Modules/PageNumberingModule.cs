@@ -25,7 +25,7 @@ namespace SeltaLor.Engine.Imaging.Modules
 
     public sealed class NumberingOptions
     {
-        public string Prefix { get; set; } = "Pièce ";
+        public string Prefix { get; set; } = "Page ";
         public string Separator { get; set; } = " / ";
         /// <summary>Affiche « / total » après le numéro.</summary>
         public bool ShowTotal { get; set; } = true;

@@ -25,8 +25,9 @@ namespace SeltaLor.App.Controls
             // Forced left-to-right so a right-to-left language doesn't mirror the rotation.
             FlowDirection = System.Windows.FlowDirection.LeftToRight;
             // Unloading stops the animations, so a control that is removed while still active
-            // doesn't keep them running.
+            // doesn't keep them running; loading again restarts them while it is still active.
             Unloaded += (s, e) => { StopMotion(); };
+            Loaded += (s, e) => { if (IsActive) StartMotion(); };
         }
 
         private static void OnIsActiveChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -56,7 +56,13 @@ namespace SeltaLor.App.Controls
             SizeChanged += (_, _) => Layout();
             Loaded += (_, _) => Layout();
 
-            Box.LostMouseCapture += (_, _) => _dragging = false;
+            // A capture lost mid-drag ends the move and still reports the new rect.
+            Box.LostMouseCapture += (_, _) =>
+            {
+                if (!_dragging) return;
+                _dragging = false;
+                RectChanged?.Invoke(this, EventArgs.Empty);
+            };
 
             Root.MouseWheel += OnMouseWheel;
             Root.MouseDown += OnRootMouseDown;

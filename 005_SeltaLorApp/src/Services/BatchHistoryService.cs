@@ -22,11 +22,12 @@ namespace SeltaLor.App.Services
             }
         }
 
-        public static BatchHistory Load()
+        public static BatchHistory Load(bool forUpdate = false)
         {
             try
             {
-                // A missing or unreadable file is reported as an empty history and never throws.
+                // A missing or corrupt file is reported as an empty history. An unreadable one
+                // (locked or denied) too, except for Append, so it can't save over the history.
                 if (!File.Exists(FilePath)) return new BatchHistory();
                 using (FileStream fs = File.OpenRead(FilePath))
                 {
@@ -39,6 +40,7 @@ namespace SeltaLor.App.Services
                     return history;
                 }
             }
+            catch (Exception e) when (forUpdate && (e is IOException || e is UnauthorizedAccessException)) { throw; }
             catch { return new BatchHistory(); }
         }
 
@@ -49,7 +51,7 @@ namespace SeltaLor.App.Services
             {
                 // Each call reloads and rewrites the whole file. There is no locking, so if two
                 // Append calls overlap, one entry can be lost.
-                BatchHistory history = Load();
+                BatchHistory history = Load(true);
                 history.Entries.Insert(0, entry);
                 // Trimming keeps the newest 500 entries, so entry 501 and older are dropped.
                 if (history.Entries.Count > MaxEntries) history.Entries.RemoveRange(MaxEntries, history.Entries.Count - MaxEntries);

@@ -14,7 +14,7 @@ namespace SeltaLor.App.Services
         /// serialization of the profiles and preferences.
         /// </summary>
         public bool Enabled { get; set; }
-        public string Prefix { get; set; } = "Pièce ";
+        public string Prefix { get; set; } = "Page ";
         public string Suffix { get; set; } = "";
         public int StartNumber { get; set; } = 1;
         /// <summary>

@@ -36,7 +36,7 @@ namespace SeltaLor.App.Services
                     for (int x = x0; x < x1; x++)
                     {
                         int o = (row + x) * 4;
-                        px[o] = r; px[o + 1] = g; px[o + 2] = b; px[o + 3] = 255;
+                        px[o] = b; px[o + 1] = g; px[o + 2] = r; px[o + 3] = 255;
                     }
                 }
             }

@@ -29,9 +29,8 @@ namespace SeltaLor.App.Services
         {
             if (Profiles != null && Profiles.Count > 0)
             {
-                // The default profile is matched by exact case here, while Exists and Normalized
-                // ignore case. A name that differs only by case falls back to the first profile.
-                var byName = Profiles.FirstOrDefault(p => p != null && string.Equals(p.Name, DefaultProfileName, StringComparison.Ordinal));
+                // The default profile is matched ignoring case, like Exists and Normalized.
+                var byName = Profiles.FirstOrDefault(p => p != null && string.Equals(p.Name, DefaultProfileName, StringComparison.OrdinalIgnoreCase));
                 // First() throws if every entry is null. Only Normalized() removes null entries.
                 return byName ?? Profiles.First(p => p != null);
             }

@@ -62,10 +62,12 @@ namespace SeltaLor.App.Services
         }
 
         /// <summary>
-        /// Never throws. A missing or unreadable index gives an empty one, and null entries are
-        /// dropped so callers can read Stamps without null checks.
+        /// Never throws, except when <paramref name="forUpdate"/> is set and the index can't be
+        /// read (locked or denied), so Add and Remove can't save an empty index over it. A missing
+        /// or corrupt index gives an empty one, and null entries are dropped so callers can read
+        /// Stamps without null checks.
         /// </summary>
-        public static StampLibraryIndex Load()
+        public static StampLibraryIndex Load(bool forUpdate = false)
         {
             try
             {
@@ -82,20 +84,18 @@ namespace SeltaLor.App.Services
                     }
                 }
             }
+            catch (Exception e) when (forUpdate && (e is IOException || e is UnauthorizedAccessException)) { throw; }
             catch { /* corrupt index: start empty */ }
             return new StampLibraryIndex();
         }
 
         private static void Save(StampLibraryIndex index)
         {
-            try
-            {
-                Directory.CreateDirectory(Dir);
-                // Written through the atomic helper so an interrupted save can't leave a
-                // half-written index that Load would then throw away.
-                PreferencesService.WriteXmlAtomic(IndexPath, typeof(StampLibraryIndex), index);
-            }
-            catch { /* non-fatal */ }
+            // A failed write throws, so Add and Remove never report a change that isn't saved.
+            Directory.CreateDirectory(Dir);
+            // Written through the atomic helper so an interrupted save can't leave a
+            // half-written index that Load would then throw away.
+            PreferencesService.WriteXmlAtomic(IndexPath, typeof(StampLibraryIndex), index);
         }
 
         /// <summary>Import a custom stamp: decode the source and store it as PNG.</summary>
@@ -110,7 +110,8 @@ namespace SeltaLor.App.Services
             // never clashes with an earlier import.
             string id = Guid.NewGuid().ToString("N");
             string file = id + ".png";
-            Codec.Encode(raster, Path.Combine(Dir, file));
+            string png = Path.Combine(Dir, file);
+            Codec.Encode(raster, png);
             var stamp = new CustomStamp
             {
                 Id = id,
@@ -118,29 +119,38 @@ namespace SeltaLor.App.Services
                 FileName = file
             };
             // The index is reloaded just before adding, so the new stamp is appended to what is on
-            // disk now.
-            var index = Load();
-            index.Stamps.Add(stamp);
-            Save(index);
+            // disk now. If it can't be read or saved, the PNG is deleted and the error thrown.
+            try
+            {
+                var index = Load(true);
+                index.Stamps.Add(stamp);
+                Save(index);
+            }
+            catch
+            {
+                try { File.Delete(png); } catch { }
+                throw;
+            }
             return stamp;
         }
 
         public static void Remove(string id)
         {
             if (string.IsNullOrEmpty(id)) return;
-            var index = Load();
+            var index = Load(true);
             var s = index.Stamps.FirstOrDefault(x => string.Equals(x.Id, id, StringComparison.Ordinal));
             if (s == null) return;
-            // A failed file delete is ignored, and the entry is still removed so the library can't
-            // hold a stamp that can't be deleted.
+            // The entry is saved as removed before the file goes, so a failed save throws and
+            // leaves both. A failed file delete is ignored, so the library can't hold a stamp that
+            // can't be deleted.
+            index.Stamps.Remove(s);
+            Save(index);
             try
             {
                 string file = Path.Combine(Dir, s.FileName);
                 if (File.Exists(file)) File.Delete(file);
             }
             catch { }
-            index.Stamps.Remove(s);
-            Save(index);
         }
 
         public static string PathOf(CustomStamp s) { return s == null ? null : Path.Combine(Dir, s.FileName); }

@@ -21,7 +21,7 @@ namespace SeltaLor.App.ViewModels
             _previewProvider = previewProvider;
             model = (model ?? ProfilesModel.Factory()).Normalized();
             foreach (var p in model.Profiles)
-                Profiles.Add(new ChoiceItemViewModel(p, string.Equals(p.Name, model.DefaultProfileName, StringComparison.Ordinal)));
+                Profiles.Add(new ChoiceItemViewModel(p, string.Equals(p.Name, model.DefaultProfileName, StringComparison.OrdinalIgnoreCase)));
             _selected = Profiles.FirstOrDefault(p => p.IsDefault) ?? Profiles.FirstOrDefault();
             _setAsDefault = _selected != null && _selected.IsDefault;
             UpdatePreview();

@@ -166,6 +166,7 @@ namespace SeltaLor.App.ViewModels
             _loadingModules = true;
             ApplyNumberingConfig(stored?.Numbering ?? new NumberingConfig());
             ApplyTimestampConfig(stored?.Timestamp ?? new TimestampConfig());
+            _loadingModules = false;
             RaiseAllModuleProps();
         }
 

@@ -139,7 +139,7 @@ public sealed partial class MainViewModel : ObservableObject
     private bool _loadingModules;
 
     // Défauts Numérotation — édités en DIRECT dans le panneau latéral.
-    private string _numberingPrefix = "Pièce ";
+    private string _numberingPrefix = "Page ";
     private string _numberingSuffix = "";
     private int _numberingStart = 1;
     private int _numberingPadWidth;
@@ -612,7 +612,7 @@ public sealed partial class MainViewModel : ObservableObject
     // Chaque modif repersiste les défauts de session (PersistSessionModules) et rejoue l’aperçu
     // de la page en cours.
 
-    /// <summary>Préfixe avant le numéro (« Pièce » par défaut) — aperçu rejoué.</summary>
+    /// <summary>Préfixe avant le numéro (« Page » par défaut) — aperçu rejoué.</summary>
     public string NumberingPrefix
     {
         get => _numberingPrefix;

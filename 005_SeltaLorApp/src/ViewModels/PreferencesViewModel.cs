@@ -94,7 +94,7 @@ namespace SeltaLor.App.ViewModels
 
         private ProfileItemViewModel FindByName(string name)
         {
-            return Profiles.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.Ordinal));
+            return Profiles.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>Nom inexistant, dérivé de <paramref name="baseName"/> par suffixe « N » au besoin.</summary>
@@ -472,7 +472,8 @@ namespace SeltaLor.App.ViewModels
         {
             if (_selected == null || !_selected.IsCustom) { return; }
             var current = _selected;
-            StampLibraryService.Remove(current.Id);
+            try { StampLibraryService.Remove(current.Id); }
+            catch { return; } // index illisible ou non enregistré — le cachet reste
             var index = Items.IndexOf(current);
             Items.Remove(current);
             ItemsView.Refresh();
