@@ -237,10 +237,10 @@ namespace SeltaLor.Engine.OpenCv
                         {
                             if (!onBorder[i]) continue;
                             int cw = stats.At<int>(i, 2);
-                            int chh = stats.At<int>(i, 3);
+                            int ch = stats.At<int>(i, 3);
                             // An edge component is removed only if it spans at least 80% of the
                             // page width or height, so content touching the edge is kept.
-                            if (cw >= 0.8 * w || chh >= 0.8 * h)
+                            if (cw >= 0.8 * w || ch >= 0.8 * h)
                             {
                                 remove[i] = true;
                                 anyRemove = true;
@@ -281,7 +281,7 @@ namespace SeltaLor.Engine.OpenCv
             }
 
             int width = source.Width, height = source.Height;
-            Mat continuous = source.IsContinuous() ? source.Clone() : source.Clone();
+            Mat continuous = source.Clone();
             try
             {
                 byte[] bytes = new byte[width * height];
