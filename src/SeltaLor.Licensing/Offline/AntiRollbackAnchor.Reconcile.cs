@@ -8,7 +8,7 @@ namespace SeltaLor.Licensing.Offline
     {
         /// <summary>
         /// Ancrage retenu (max-fold de tous les emplacements valides trouvés). Null si aucun
-        /// emplacement n'était valide (§9.3 v3).
+        /// emplacement n'était valide.
         /// </summary>
         public AnchorState? State { get; }
         /// <summary>
@@ -25,10 +25,10 @@ namespace SeltaLor.Licensing.Offline
     }
 
     /// <summary>
-    /// Résolution multi-emplacements de l'ancrage (§9.2/§9.3 v3, AH-07) : l'ancrage retenu est le
+    /// Résolution multi-emplacements de l'ancrage : l'ancrage retenu est le
     /// max-fold de tous les emplacements valides ; l'intégrité est marquée suspecte quand un
     /// emplacement manque ou est corrompu, ou quand un valide est en retrait de l'ancrage retenu.
-    /// Ne rejette jamais l'ensemble des emplacements (§12.1).
+    /// Ne rejette jamais l'ensemble des emplacements.
     /// </summary>
     public static class AnchorReconciler
     {

@@ -26,7 +26,7 @@ namespace SeltaLor.Licensing.Offline
     }
 
     /// <summary>
-    /// Auto-test (§17.4) : protège l'arithmétique de dates et les seuils de
+    /// Auto-test : protège l'arithmétique de dates et les seuils de
     /// <see cref="OfflineEvaluator"/> contre les régressions. Ne reproduit pas les formules, il
     /// en asserte l'issue sur des cas nommés.
     /// </summary>

@@ -4,7 +4,7 @@ using SeltaLor.Licensing.Crypto;
 namespace SeltaLor.Licensing.Offline
 {
     /// <summary>
-    /// État d'ancrage anti-rollback (§9.2, AH-01 / AH-06) : dates et séquence de revalidation
+    /// État d'ancrage anti-rollback : dates et séquence de revalidation
     /// les plus avancées déjà observées, et plancher de schéma le plus haut accepté.
     /// </summary>
     public sealed class AnchorState
@@ -12,7 +12,7 @@ namespace SeltaLor.Licensing.Offline
         public DateTime MaxDateSeen { get; }
         public DateTime MaxServerDateSeen { get; }
         public long MaxRevalSeqSeen { get; }
-        /// <summary>Plancher de schéma le plus haut accepté (au moins 1, AH-01 / AH-06).</summary>
+        /// <summary>Plancher de schéma le plus haut accepté (au moins 1).</summary>
         public long MaxMinSchemaSeen { get; }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace SeltaLor.Licensing.Offline
         }
 
         /// <summary>
-        /// Fusion pessimiste de deux ancrages (§9.3 v3, AH-07) : on garde, champ par champ, la valeur
+        /// Fusion pessimiste de deux ancrages : on garde, champ par champ, la valeur
         /// la plus récente / la plus avancée des deux.
         /// </summary>
         public AnchorState MergeMax(AnchorState other)
@@ -76,7 +76,7 @@ namespace SeltaLor.Licensing.Offline
             });
         }
 
-        /// <summary>Octets canoniques v2 (socle + <c>"msc"</c>, AH-01 / AH-06).</summary>
+        /// <summary>Octets canoniques v2 (socle + <c>"msc"</c>).</summary>
         public byte[] ToCanonicalBytesV2()
         {
             // Keys are listed in ordinal order; mds, msc, mss, seq. Any change to keys or values
@@ -92,7 +92,7 @@ namespace SeltaLor.Licensing.Offline
     }
 
     /// <summary>
-    /// Lecture d'<b>un</b> emplacement du coffre (§9.2), déjà déchiffrée, avant de la passer à
+    /// Lecture d'<b>un</b> emplacement du coffre, déjà déchiffrée, avant de la passer à
     /// <see cref="AnchorReconciler"/>.
     /// </summary>
     public sealed class AnchorSlotReading

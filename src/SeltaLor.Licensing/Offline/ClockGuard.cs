@@ -3,7 +3,7 @@ using SeltaLor.Licensing.Crypto;
 
 namespace SeltaLor.Licensing.Offline
 {
-    /// <summary>Résultat de l'évaluation hors-ligne (§8).</summary>
+    /// <summary>Résultat de l'évaluation hors-ligne.</summary>
     public sealed class OfflineDecision
     {
         /// <summary>
@@ -18,15 +18,15 @@ namespace SeltaLor.Licensing.Offline
         public int DaysUntilBlock { get; }
         /// <summary>Jours d'essai restants avant l'expiration (0 hors essai).</summary>
         public int TrialDaysLeft { get; }
-        /// <summary>Signal d'horloge (§6.3). <c>MajorRollback</c> emporte le rejet.</summary>
+        /// <summary>Signal d'horloge. <c>MajorRollback</c> emporte le rejet.</summary>
         public ClockSignal Clock { get; }
-        /// <summary>Cohérence des emplacements d'ancrage (§9.3 v3, AH-07), remontée telle que reçue.</summary>
+        /// <summary>Cohérence des emplacements d'ancrage, remontée telle que reçue.</summary>
         public AnchorIntegrity Integrity { get; }
         public RevalidationUrgency Revalidation { get; }
         /// <summary>Clé de bannière/dialogue à afficher.</summary>
         public string MessageKey { get; }
         /// <summary>
-        /// Ancrage à persister (AH-01, §9.2). Pour un état terminal, l'ancrage reçu tel quel.
+        /// Ancrage à persister. Pour un état terminal, l'ancrage reçu tel quel.
         /// </summary>
         public AnchorState? NextAnchor { get; }
 
@@ -69,7 +69,7 @@ namespace SeltaLor.Licensing.Offline
         public static OfflineSettings Default { get { return new OfflineSettings(); } }
 
         /// <summary>
-        /// Recul max toléré entre l'horloge locale et l'ancrage (§6.3). Au-delà → rollback majeur.
+        /// Recul max toléré entre l'horloge locale et l'ancrage. Au-delà → rollback majeur.
         /// </summary>
         public double ClockSkewToleranceHours { get; set; } = 48.0;
         /// <summary>
@@ -80,7 +80,7 @@ namespace SeltaLor.Licensing.Offline
         /// Nombre de jours de grâce de repli.
         /// </summary>
         public int FallbackGraceDays { get; set; } = 7;
-        /// <summary>Seuil de rappel doux avant la phase d'alerte (CP-03).</summary>
+        /// <summary>Seuil de rappel doux avant la phase d'alerte.</summary>
         public int NudgeThresholdDays { get; set; } = 21;
     }
 
@@ -105,7 +105,7 @@ namespace SeltaLor.Licensing.Offline
     }
 
     /// <summary>
-    /// Logique pure d'application d'une activation ou revalidation (§9.5) — testable sans serveur.
+    /// Logique pure d'application d'une activation ou revalidation — testable sans serveur.
     /// Une revalidation en retrait de l'ancrage (seq ou date serveur) est refusée et l'ancrage
     /// actuel est rendu intact.
     /// </summary>
@@ -121,7 +121,7 @@ namespace SeltaLor.Licensing.Offline
                 throw new ArgumentNullException(nameof(verifiedPayload));
             }
             var t = verifiedPayload.ServerTimeUtcValue;
-            // Le plancher de schéma de l'ancrage part de celui du payload accepté (AH-06).
+            // Le plancher de schéma de l'ancrage part de celui du payload accepté.
             return new ApplyResult(ApplyOutcome.Accepted,
                 new AnchorState(t, t, verifiedPayload.RevalidationSeq, verifiedPayload.MinSchemaValue));
         }
@@ -160,7 +160,7 @@ namespace SeltaLor.Licensing.Offline
             var newMaxDateServeur = current.MaxServerDateSeen > t ? current.MaxServerDateSeen : t;
             var newMaxSeq = current.MaxRevalSeqSeen > verifiedPayload.RevalidationSeq
                 ? current.MaxRevalSeqSeen : verifiedPayload.RevalidationSeq;
-            // AH-06 : le plancher de schéma ne redescend jamais.
+            // Le plancher de schéma ne redescend jamais.
             var newMinSchema = current.MaxMinSchemaSeen > verifiedPayload.MinSchemaValue
                 ? current.MaxMinSchemaSeen : verifiedPayload.MinSchemaValue;
 

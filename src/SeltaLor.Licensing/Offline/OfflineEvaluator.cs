@@ -20,7 +20,7 @@ namespace SeltaLor.Licensing.Offline
     }
 
     /// <summary>
-    /// Évaluation de l'état hors-ligne (§8) : rejeu, recul d'horloge, expiration d'essai, puis
+    /// Évaluation de l'état hors-ligne : rejeu, recul d'horloge, expiration d'essai, puis
     /// phases normale / alerte / bloquée selon les jours écoulés depuis l'heure serveur.
     /// </summary>
     public static class OfflineEvaluator

@@ -3,7 +3,7 @@ using System;
 namespace SeltaLor.Licensing.Offline
 {
     /// <summary>
-    /// État d'ancrage de l'uptime accumulé entre deux revalidations serveur (AH-12). Immuable.
+    /// État d'ancrage de l'uptime accumulé entre deux revalidations serveur. Immuable.
     /// </summary>
     public sealed class UptimeAnchorState
     {
