@@ -8,10 +8,10 @@ namespace SeltaLor.Licensing.Verification
     /// <summary>
     /// Vérificateur de jetons de licence. Composé de :
     /// <see cref="IPublicKeyProvider"/> (résolution kid), <see cref="IRevokedKids"/>
-    /// (AH-13) et <see cref="ISignatureVerifier"/> (RSA-PSS). N'impose aucune
+    /// et <see cref="ISignatureVerifier"/> (RSA-PSS). N'impose aucune
     /// politique d'activation (dates, grâce).
     /// 
-    /// Ordre des vérifications (AH-04) : format → kid révoqué → kid inconnu →
+    /// Ordre des vérifications : format → kid révoqué → kid inconnu →
     /// signature → version majeure. Un jeton dont le kid est révoqué est rejeté AVANT même la
     /// recherche de clé, et un jeton inconnu AVANT la vérification RSA.
     /// </summary>
@@ -51,7 +51,7 @@ namespace SeltaLor.Licensing.Verification
             }
             catch (LicenseFormatException ex)
             {
-                // AH-02 : un schema non supporté a un code distinct
+                // Un schema non supporté a un code distinct
                 // (« Mise à jour requise » plutôt que « invalide »).
                 if (ex.Message.IndexOf("schema", StringComparison.OrdinalIgnoreCase) >= 0 &&
                     ex.Message.IndexOf("non supporte", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -71,7 +71,7 @@ namespace SeltaLor.Licensing.Verification
                 return Fail(LicenseVerificationStatus.Malformed, ex.Message);
             }
 
-            // Kid révoqué (AH-13) : rejeté avant même la recherche de clé.
+            // Kid révoqué : rejeté avant même la recherche de clé.
             if (_revokedKids.IsRevoked(payload.Kid))
             {
                 return Fail(LicenseVerificationStatus.KeyRevoked, "kid revoque: " + payload.Kid);
@@ -84,13 +84,13 @@ namespace SeltaLor.Licensing.Verification
             }
 
             // Signature RSA-PSS sur les OCTETS CANONIQUES exacts du payload
-            // (aucune re-sérialisation avant vérification — invariant §8).
+            // (aucune re-sérialisation avant vérification).
             var sigResult = _verifier.VerifyPss(token.CanonicalPayload, token.Signature, key);
             // CryptoUnavailable is tested before Invalid so a platform without the required
             // algorithms is never reported as a forged token.
             if (sigResult == VerifyResult.CryptoUnavailable)
             {
-                // AH-04 : ce n'est PAS un jeton forgé — c'est une version
+                // Ce n'est PAS un jeton forgé — c'est une version
                 // Windows dépourvue de la crypto requise. On le dit tel quel
                 // et on n'invite surtout pas l'utilisateur à réactiver une licence.
                 return Fail(
