@@ -108,10 +108,10 @@ public sealed class LicenseViewModel : ObservableObject
     /// <summary>主字段:顶栏胶囊 + 帮助浮层主字段共用。状态文字(已激活/试用中/未激活等)。</summary>
     public string StateText => Localize(StateLabelKey());
 
-    /// <summary>StateText 的语义色,顶栏 chip 文字染色用(状态 token,FIX-310 替裸色)。</summary>
+    /// <summary>StateText 的语义色,顶栏 chip 文字染色用(状态 token,替裸色)。</summary>
     public System.Windows.Media.Brush StateBrush => SeverityBrush(SeverityFor(_gate.State));
 
-    // ---- 明细字段(Screen-019 §同源):浮层展开区,平表无边框,不设区内标题(页面已由 HelpFlyout 给了一个) ----
+    // ---- 明细字段:浮层展开区,平表无边框,不设区内标题(页面已由 HelpFlyout 给了一个) ----
 
     /// <summary>版本档(独立版 / 工作室版),未激活不显示整行。</summary>
     public bool ShowEdition => IsActivated;
@@ -128,7 +128,7 @@ public sealed class LicenseViewModel : ObservableObject
     /// <summary>离线告警(Lic.Banner.Alert 超宽限告警带):条件字段,仅该场景显示。</summary>
     public bool ShowOffline => _gate.State == LicenseState.Active && _gate.MessageKey == "Lic.Banner.Alert";
 
-    // ---- 试用(TrialGreen 档 / Screen-019 TrialActive-Banner):浮层状态区展示"试用"+剩余天 ----
+    // ---- 试用(TrialGreen 档):浮层状态区展示"试用"+剩余天 ----
 
     /// <summary>授权类型:试用。试用不是一个 LicenseState,是叠在"已激活"上的 flag;仅已激活且为试用时显示。</summary>
     public bool ShowTrial => IsActivated && _gate.IsTrial;
@@ -138,7 +138,7 @@ public sealed class LicenseViewModel : ObservableObject
     public bool ShowTrialDays => _gate.IsTrial && _gate.State == LicenseState.Active && _gate.TrialDaysLeft > 0;
     public string TrialDaysText => LocalizationManager.F("Lic.Trial.DaysLeft", _gate.TrialDaysLeft);
 
-    // ---- 支持期(Screen-019 §支持期 装饰行):展示到期日,过期只读标注 + 旁注 ----
+    // ---- 支持期(装饰行):展示到期日,过期只读标注 + 旁注 ----
 
     /// <summary>授权生效即有的支持期区;未激活不显示。</summary>
     public bool ShowSupport => IsActivated;
