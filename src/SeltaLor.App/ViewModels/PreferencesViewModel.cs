@@ -142,7 +142,7 @@ namespace SeltaLor.App.ViewModels
             _numbering = p.Numbering;
             _timestamp = p.Timestamp;
 
-            foreach (var id in p.EffectiveStampRefIds().Take(5))
+            foreach (var id in p.EffectiveStampRefIds().Take(StampProfile.MaxStamps))
             {
                 Stamps.Add(new StampSlotViewModel(id, RemoveStamp, () => Stamps.Count > 1));
             }
@@ -188,8 +188,8 @@ namespace SeltaLor.App.ViewModels
         // ---------- Portée (cachets) ----------
 
         /// <summary>Une emprise peut recevoir jusqu'à 5 cachets au total.</summary>
-        public bool CanAddStamp { get { return Stamps.Count < 5; } }
-        public string StampCountLabel { get { return LocalizationManager.F("Prefs.Stamps.Count", Stamps.Count, 5); } }
+        public bool CanAddStamp { get { return Stamps.Count < StampProfile.MaxStamps; } }
+        public string StampCountLabel { get { return LocalizationManager.F("Prefs.Stamps.Count", Stamps.Count, StampProfile.MaxStamps); } }
 
         /// <summary>Ajout d'un cachet à la portée du profil.</summary>
         public void AddStamp(string refId)
@@ -339,7 +339,7 @@ namespace SeltaLor.App.ViewModels
             return new StampProfile
             {
                 Name = string.IsNullOrWhiteSpace(_name) ? "Profil" : _name.Trim(),
-                StampRefIds = Stamps.Select(s => s.RefId ?? "").Take(5).ToList(),
+                StampRefIds = Stamps.Select(s => s.RefId ?? "").Take(StampProfile.MaxStamps).ToList(),
                 SizeMode = _sizeModeIndex == 1 ? StampSizingMode.FixedCm : StampSizingMode.AdaptiveBounded,
                 FixedWidthCm = Clamp(1.0, 12.0, _fixedWidthCm),
                 MinWidthMm = Clamp(1.0, 200.0, _minWidthMm),
