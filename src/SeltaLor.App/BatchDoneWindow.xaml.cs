@@ -3,7 +3,7 @@ using System.Windows;
 namespace SeltaLor.App;
 
 /// <summary>
-/// Wave 3 — optional popup after a background batch saves. Suppressed when the
+/// Optional popup after a background batch saves. Suppressed when the
 /// user has disabled it or the batch was cancelled.
 /// Lets the user open the output folder straight away.
 /// </summary>

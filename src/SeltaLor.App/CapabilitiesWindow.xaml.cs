@@ -6,7 +6,7 @@ using SeltaLor.App.ViewModels;
 namespace SeltaLor.App;
 
 /// <summary>
-/// Wave 1 — read-only capabilities panel, one row per capability.
+/// Read-only capabilities panel, one row per capability.
 /// </summary>
 public partial class CapabilitiesWindow : Window
 {

@@ -4,7 +4,7 @@ using SeltaLor.App.Services;
 namespace SeltaLor.App;
 
 /// <summary>
-/// Wave 1 — asks the user whether to enable/update an optional local
+/// Asks the user whether to enable/update an optional local
 /// capability.
 /// </summary>
 public partial class CapabilityPromptWindow : Window

@@ -7,7 +7,7 @@ using SeltaLor.App.ViewModels;
 namespace SeltaLor.App;
 
 /// <summary>
-/// Wave 2 — "Smart choice mode" profile picker.
+/// "Smart choice mode" profile picker.
 /// </summary>
 public partial class ChoiceScreenWindow : Window
 {

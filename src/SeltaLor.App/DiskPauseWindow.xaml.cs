@@ -3,7 +3,7 @@ using System.Windows;
 namespace SeltaLor.App;
 
 /// <summary>
-/// Wave 3 — shown when a running save/batch would push free disk space below
+/// Shown when a running save/batch would push free disk space below
 /// the configured reserve; the user resumes or cancels.
 /// </summary>
 public partial class DiskPauseWindow : Window

@@ -6,7 +6,7 @@ using SeltaLor.Licensing.Offline;
 namespace SeltaLor.App;
 
 /// <summary>
-/// Wave 3 — batch history dashboard. Lets the user reprocess a previous batch;
+/// Batch history dashboard. Lets the user reprocess a previous batch;
 /// the caller gets the chosen entry back through <see cref="ReprocessRequest"/>
 /// once the window closes with a true <see cref="Window.DialogResult"/>.
 /// </summary>

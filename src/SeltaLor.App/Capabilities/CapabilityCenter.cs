@@ -4,7 +4,7 @@ using System.Linq;
 namespace SeltaLor.App.Capabilities
 {
     /// <summary>
-    /// 机器可用性中心（职责 2：定位 + 启动对账）。
+    /// 机器可用性中心（定位 + 启动对账）。
     ///
     /// 两条相互独立的维度：
     ///  • IsPresent（一般「有没有」，资格）= 机器上是否装了 Office（本机探测）。这是出现/隐藏的闸。

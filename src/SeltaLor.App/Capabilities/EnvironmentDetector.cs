@@ -5,7 +5,7 @@ using Microsoft.Win32;
 
 namespace SeltaLor.App.Capabilities
 {
-    /// <summary>环境快照：探测当前 OS 代际 + Office 能力 + Adobe Reader，供职责 0 动效与职责 1 能力决策只读。</summary>
+    /// <summary>环境快照：探测当前 OS 代际 + Office 能力 + Adobe Reader，供动效与能力决策只读。</summary>
     public sealed class EnvironmentSnapshot
     {
         public WindowsGeneration Windows { get; }
@@ -180,7 +180,7 @@ namespace SeltaLor.App.Capabilities
         }
     }
 
-    /// <summary>动效预算（职责 0 性能）：低端机 → 退化关键动画，不卡顿。</summary>
+    /// <summary>动效预算（性能）：低端机 → 退化关键动画，不卡顿。</summary>
     public static class MotionBudget
     {
         /// <summary>
