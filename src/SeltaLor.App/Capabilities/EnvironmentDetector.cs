@@ -217,17 +217,17 @@ namespace SeltaLor.App.Capabilities
                     tier = 2;
                 }
 
-                bool reduceAnim;
+                bool clientAreaAnimation;
                 try
                 {
-                    reduceAnim = System.Windows.SystemParameters.ClientAreaAnimation;
+                    clientAreaAnimation = System.Windows.SystemParameters.ClientAreaAnimation;
                 }
                 catch
                 {
-                    reduceAnim = true;
+                    clientAreaAnimation = true;
                 }
 
-                _cached = Decide(low, tier, reduceAnim);
+                _cached = Decide(low, tier, clientAreaAnimation);
                 return _cached.Value;
             }
         }
