@@ -179,7 +179,7 @@ namespace SeltaLor.App.ViewModels
             var stripped = new List<StampedPage>(pages.Count);
             foreach (StampedPage page in pages)
             {
-                stripped.Add(new StampedPage(page.PageIndex, page.Route, page.Placement, (PageRaster)null,
+                stripped.Add(new StampedPage(page.PageIndex, page.Route, page.Placement, null,
                     page.PagePlacement, page.ElapsedMs, page.Placements));
             }
             return stripped;

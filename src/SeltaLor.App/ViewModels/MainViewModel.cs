@@ -44,7 +44,7 @@ public sealed partial class MainViewModel : ObservableObject
     private OutputImageFormat _outputImageFormat;
     private readonly Task? _warmUpTask;
 
-    // --- Profils de tampon, import d'un PDF de tampons et profil-visuel par document (§P.2) ---
+    // --- Profils de tampon, import d'un PDF de tampons et profil-visuel par document ---
     private UserPreferences _prefs;   // mutable
     private ProfilesModel _profiles;
     private StampProfile? _activeProfile;
