@@ -1167,7 +1167,7 @@ namespace SeltaLor.App.ViewModels
             p.PrimaryVisual = visual;
             // Shape analysis must use the same parameters as SetStampVisual so the profile and the
             // session stamp are matched alike.
-            p.PrimaryShape = StampShapeAnalyzer.FromVisual(visual, 28, 32, 0.06);
+            p.PrimaryShape = StampShapeAnalyzer.FromVisual(visual, StampShapeAnalyzer.DefaultGridLongSide, 32, 0.06);
             p.PrimaryName = name;
             p.PrimaryBitmap = PreviewRenderer.ToBitmap(visual);
         }
@@ -1175,7 +1175,7 @@ namespace SeltaLor.App.ViewModels
         private void SetStampVisual(PageRaster visual, string name)
         {
             _stampVisual = visual;
-            _stampShape = StampShapeAnalyzer.FromVisual(visual, 28, 32, 0.06);
+            _stampShape = StampShapeAnalyzer.FromVisual(visual, StampShapeAnalyzer.DefaultGridLongSide, 32, 0.06);
             _stampBitmap = PreviewRenderer.ToBitmap(visual);
             StampThumbnail = _stampBitmap;
             StampName = name;
@@ -1196,7 +1196,7 @@ namespace SeltaLor.App.ViewModels
                 var vopt = new VisionOptions { DownscaleFactor = 4 };
                 var job = new StampJob(new StampDefinition(
                         40,
-                        ThumbnailPdfDpi,
+                        20,
                         0.5,
                         0.1,
                         1.0,

@@ -342,7 +342,7 @@ public sealed partial class MainViewModel : ObservableObject
             pv.PrimaryRefId = refs[0];
             ResolvedStamp r = StampLibraryService.Resolve(refs[0]);
             pv.PrimaryVisual = r.Visual;
-            pv.PrimaryShape = SeltaLor.Engine.Imaging.StampShapeAnalyzer.FromVisual(r.Visual, 28, 32, 0.06);
+            pv.PrimaryShape = SeltaLor.Engine.Imaging.StampShapeAnalyzer.FromVisual(r.Visual, StampShapeAnalyzer.DefaultGridLongSide, 32, 0.06);
             pv.PrimaryName = r.Name;
             pv.PrimaryBitmap = PreviewRenderer.ToBitmap(r.Visual);
             // At most four additional layers are resolved (indices 1 to 4). Empty reference ids
@@ -352,7 +352,7 @@ public sealed partial class MainViewModel : ObservableObject
                 if (string.IsNullOrEmpty(refs[i])) continue;
                 ResolvedStamp extra = StampLibraryService.Resolve(refs[i]);
                 pv.AdditionalVisuals.Add(extra.Visual);
-                pv.AdditionalShapes.Add(SeltaLor.Engine.Imaging.StampShapeAnalyzer.FromVisual(extra.Visual, 28, 32, 0.06));
+                pv.AdditionalShapes.Add(SeltaLor.Engine.Imaging.StampShapeAnalyzer.FromVisual(extra.Visual, StampShapeAnalyzer.DefaultGridLongSide, 32, 0.06));
             }
         }
         _profileVisuals[key] = pv;
@@ -698,7 +698,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// mask, opacity and rotation.</summary>
     private static StampLayer BuildStampLayer(PageRaster visual, double opacity, double rotationDegrees)
     {
-        StampShapeMask shape = StampShapeAnalyzer.FromVisual(visual, 28, 32, 0.06);
+        StampShapeMask shape = StampShapeAnalyzer.FromVisual(visual, StampShapeAnalyzer.DefaultGridLongSide, 32, 0.06);
         int h = visual != null && visual.Width > 0
             ? Math.Max(1, (int)Math.Round(460d * visual.Height / visual.Width))
             : 230;
