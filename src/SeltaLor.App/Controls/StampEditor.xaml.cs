@@ -529,11 +529,11 @@ namespace SeltaLor.App.Controls
             // off-screen.
             if ((hy - hr < 0 || hy + hr > canvasH) && canvasH > 0)
             {
-                double falHy = cy - uy * localStem;
-                if (falHy - hr >= 0 && falHy + hr <= canvasH)
+                double fallbackHy = cy - uy * localStem;
+                if (fallbackHy - hr >= 0 && fallbackHy + hr <= canvasH)
                 {
                     hx = cx - ux * localStem;
-                    hy = falHy;
+                    hy = fallbackHy;
                     sx = cx - ux * localEdge;
                     sy = cy - uy * localEdge;
                 }
