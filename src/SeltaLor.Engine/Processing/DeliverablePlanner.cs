@@ -59,7 +59,7 @@ namespace SeltaLor.Engine.Processing
                 // Two sources with the same file name whose working images share a folder get the
                 // same target. Finalize then gives the second one a -1 suffix.
                 string docName = Path.GetFileNameWithoutExtension(docGroup.Key) ?? "document";
-                string target = Path.Combine(dir, docName + "-cachet.pdf");
+                string target = Path.Combine(dir, docName + Suffix + ".pdf");
                 pdfs.Add(new PlannedPdf(target, ordered.Select(e => e.ImagePath).ToList()));
             }
             return new DeliverablePlan(pdfs, AllImages(entries));
@@ -86,7 +86,7 @@ namespace SeltaLor.Engine.Processing
                 string dir = folderGroup.Key;
                 // For example, images in out/scans produce out/scans/scans-cachet.pdf.
                 string folderName = FolderName(dir);
-                string target = Path.Combine(dir, folderName + "-cachet.pdf");
+                string target = Path.Combine(dir, folderName + Suffix + ".pdf");
                 pdfs.Add(new PlannedPdf(target, ordered.Select(e => e.ImagePath).ToList()));
             }
             return new DeliverablePlan(pdfs, AllImages(entries));
@@ -112,7 +112,7 @@ namespace SeltaLor.Engine.Processing
             // directory string.
             if (string.IsNullOrEmpty(rootName)) rootName = "lot";
 
-            string target = Path.Combine(rootDir, rootName + "-cachet.pdf");
+            string target = Path.Combine(rootDir, rootName + Suffix + ".pdf");
 
             // Tri : dossier de l'image de travail, puis chemin source ordinal, puis page.
             // Préserve l'ordre à l'identique entre exécutions.
