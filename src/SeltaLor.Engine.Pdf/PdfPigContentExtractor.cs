@@ -26,14 +26,12 @@ namespace SeltaLor.Engine.Pdf
 
             foreach (Letter letter in page.Letters)
             {
-                var r = letter.BoundingBox;
-                rects.Add(ToPixelRect(r, pageHeightPt, scale, pixelWidth, pixelHeight));
+                rects.Add(ToPixelRect(letter.BoundingBox, pageHeightPt, scale, pixelWidth, pixelHeight));
             }
 
             foreach (IPdfImage img in page.GetImages())
             {
-                var r = img.BoundingBox;
-                rects.Add(ToPixelRect(r, pageHeightPt, scale, pixelWidth, pixelHeight));
+                rects.Add(ToPixelRect(img.BoundingBox, pageHeightPt, scale, pixelWidth, pixelHeight));
             }
 
             return ContentMask.FromContentRects(pixelWidth, pixelHeight, rects);
