@@ -85,8 +85,7 @@ namespace SeltaLor.Engine.PdfRaster
                         h = pr.GetPageHeight();
                         if (!RenderBudget.ExceedsBudget(w, h))
                         {
-                            byte[] bgra0 = pr.GetImage();
-                            return FromBgraOverWhite(w, h, bgra0, dpi);
+                            return FromBgraOverWhite(w, h, pr.GetImage(), dpi);
                         }
                     }
 
@@ -101,8 +100,7 @@ namespace SeltaLor.Engine.PdfRaster
                     {
                         w = pr2.GetPageWidth();
                         h = pr2.GetPageHeight();
-                        byte[] bgra = pr2.GetImage();
-                        return FromBgraOverWhite(w, h, bgra, clamped);
+                        return FromBgraOverWhite(w, h, pr2.GetImage(), clamped);
                     }
                 }
                 finally { RenderGate.Release(); }
